@@ -1,0 +1,20 @@
+namespace  DriversTests.Video
+{
+    public class VideoQuality
+    {
+        public int GopSizeSecond { get; }
+        public int GopSize { get; }
+        public int BitRate { get; }
+        public int FrameRate { get; }
+        public string QualityName { get; }
+
+        public VideoQuality(string qualityName, int frameRate, int bitRate, int gopSize, int gopSizeSecond)
+        {
+            QualityName = qualityName;
+            FrameRate = frameRate;
+            BitRate = bitRate;
+            GopSize = gopSize;
+            GopSizeSecond = gopSizeSecond;
+        }
+    }
+}

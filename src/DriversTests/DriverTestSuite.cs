@@ -9,7 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ExtensionTests.Streaming;
+using DriversTests.Streaming;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.UnitCertificationTool.CertificationTestEngine;

@@ -7,10 +7,13 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using ExtensionInterop; 
+using ExtensionTests.Decoding.Video;
 using RtspClientInterop;
+using RTSPClientWrapper.RtspClientInterop;
 
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.Utils.Configurable;
 
 using OnvifServicesLatest;
 
@@ -355,6 +358,34 @@ namespace DriversTests.Streaming
                 Name = name;
             }
         }
+        /// <summary>
+        /// Creates the port and multicast address providers from the ranges of the configurable parameters.
+        /// </summary>
+        public static void InitPortAndMulticastAddressProviders(ConfigurableParameters config, ref MulticastAddressProvider multicastAddressProvider, ref PortProvider portProvider)
+        {
+            portProvider = new PortProvider(config.GetInt("Streaming.PortRange.Start"), config.GetInt("Streaming.PortRange.End"));
+            multicastAddressProvider = new MulticastAddressProvider(config.GetString("Streaming.MulticastRange.Start"), config.GetString("Streaming.MulticastRange.End"));
+        }
+
+        /// <summary>
+        /// Disposes the graph manager; a failure is reported in the description and turns a success into a warning.
+        /// </summary>
+        public static void DisposeGraphManagerSafely(GuctDecodingGraphManager graphManager, StringBuilder desc, TestResult result)
+        {
+            try
+            {
+                graphManager.Dispose();
+            }
+            catch (Exception ex)
+            {
+                desc.AppendLine("WARNING: Could not dispose the decoding graph: " + ex.Message);
+                if (result.Status == ResultStatus.SUCCESS)
+                {
+                    result.Status = ResultStatus.WARNING;
+                }
+            }
+        }
+
         public static bool IsConnectionTypeSupported(string connectionTypeList, ConnectionType connectionType)
         {
             var connectionTypeString = ConnectionTypeToString(connectionType);            

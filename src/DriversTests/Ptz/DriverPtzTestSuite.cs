@@ -6,10 +6,10 @@ namespace DriversTests.Ptz
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-    using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-    using Lantedor.UnitCertificationTool.CertificationTestEngine;
-    using Lantedor.UnitCertificationTool.Utils;
+    using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+    using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+    using Genetec.UnitCertificationTool.CertificationTestEngine;
+    using Genetec.UnitCertificationTool.Utils;
 
     public abstract partial class DriverPtzTestSuite : DriverTestSuite
     {
@@ -399,6 +399,35 @@ namespace DriversTests.Ptz
             PrintDriverTraces(cancellationToken);
 
             return result;
+        }
+
+        /// <summary>
+        /// For each ptz and each of its presets execute test action on it
+        /// </summary>
+        /// <param name="result">Test result</param>
+        /// <param name="cancellationToken">cancelation token</param>
+        /// <param name="test">test function delegate, called with the preset id</param>
+        /// <returns>An awaitable task that returns an AbsTestResult</returns>
+        protected async Task<AbsTestResult> ForEachPtzPresetTest(AbsTestResult result, CancellationToken cancellationToken, Func<EntityCaps, CancellationToken, AbsTestResult, int, Task<AbsTestResult>> test)
+        {
+            return await ForEachPtzTest(result, cancellationToken, async (ptzCaps, cancel, testResult) =>
+            {
+                if (!ptzCaps.Params.TryGetValue(ParameterType.PtzBasePreset, out int basePreset) || !ptzCaps.Params.TryGetValue(ParameterType.PtzMaxPreset, out int maxPreset))
+                {
+                    LogNotSupported("Base preset or max preset were not found in the PtzCaps");
+                    testResult.Status = ResultStatus.NotSupported;
+                    return testResult;
+                }
+
+                for (int presetId = basePreset; presetId < maxPreset && testResult.Status != ResultStatus.Failed; ++presetId)
+                {
+                    cancel.ThrowIfCancellationRequested();
+                    testResult = await test(ptzCaps, cancel, testResult, presetId);
+                    Log($"Preset #{presetId} ... {testResult.Status}", 1);
+                }
+
+                return testResult;
+            });
         }
 
         #endregion

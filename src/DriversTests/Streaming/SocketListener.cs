@@ -1,7 +1,6 @@
 using System.Net.Sockets;
 using DriversTests;
-using Lantedor.UnitCertificationTool.TestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.Utils;
 
 namespace DriversTests.Streaming
 {

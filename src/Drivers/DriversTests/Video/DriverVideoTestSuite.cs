@@ -5,12 +5,11 @@ using System.Globalization;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.EventsData;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
 using TestCoverageGenerator;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.Utils;
 
 namespace DriversTests.Video
 {

@@ -20,6 +20,7 @@ using Genetec.UnitCertificationTool.Utils.Configurable;
 using Genetec.UnitCertificationTool.Utils.Logging;
 using ONVIFCommunicationLayer.Discovery;
 using TestCoverageGenerator;
+using EDCP = Genetec.UnitCertificationTool.ManagedOnlyUtils.EDCP;
 
 namespace DriversTests.Network
 {

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 using RTSPClientWrapper;
 
 

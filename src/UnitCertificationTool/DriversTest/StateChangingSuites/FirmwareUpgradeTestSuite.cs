@@ -3,12 +3,11 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.DeviceIntegration.UnitDrivers.Common;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 
 using System.ComponentModel;
 

@@ -7,20 +7,20 @@ using DriversTests.Streaming;
 using ExtensionInterop;
 using ExtensionTests.Rendering.Video.Dependencies;
 using ExtensionTests.Decoding.Video;
-using ExtensionTests.Streaming;
 using RtspClientInterop;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.Media.Graph;
-using Lantedor.Sentinel.Common.Config.Enumerations;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.CertificationTestEngine.Decoding;
-using Lantedor.UnitCertificationTool.Utils;
-using Lantedor.UnitCertificationTool.Utils.Logging;
-using Lantedor.UnitCertificationTool.Utils.Networking;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.Media.Graph;
+using Genetec.Sentinel.Common.Config.Enumerations;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.CertificationTestEngine.Decoding;
+using Genetec.UnitCertificationTool.Utils;
+using Genetec.UnitCertificationTool.Utils.Logging;
+using Genetec.UnitCertificationTool.Utils.Networking;
 using OnvifServicesLatest;
-using CompositeTestResult = Lantedor.UnitCertificationTool.CertificationTestEngine.CompositeTestResult;
-using TestResult = Lantedor.UnitCertificationTool.CertificationTestEngine.TestResult;
+using XmlInterface = Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using CompositeTestResult = Genetec.UnitCertificationTool.CertificationTestEngine.CompositeTestResult;
+using TestResult = Genetec.UnitCertificationTool.CertificationTestEngine.TestResult;
 
 namespace  DriversTests.Rendering
 {

@@ -1,9 +1,9 @@
 using ExtensionInterop;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,9 +8,9 @@ namespace  DriversTests.Video
         public int FrameRate { get; }
         public string QualityName { get; }
 
-        public VideoQuality(string qualityName, int frameRate, int bitRate, int gopSize, int gopSizeSecond)
+        public VideoQuality(string name, int frameRate, int bitRate, int gopSize, int gopSizeSecond)
         {
-            QualityName = qualityName;
+            QualityName = name;
             FrameRate = frameRate;
             BitRate = bitRate;
             GopSize = gopSize;

@@ -6,6 +6,7 @@ using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
 using Genetec.UnitCertificationTool.Utils;
 using System.Globalization;
+using TestDescriptionAttribute = Genetec.UnitCertificationTool.CertificationTestEngine.TestDescription;
 
 namespace DriversTests.Ptz
 {

@@ -11,6 +11,7 @@ namespace DriversTests.Streaming
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
+    using Utils = Genetec.UnitCertificationTool.Utils;
 
     [TestSuiteDescription(Name = "Driver Audio Input Streaming Suite", Path = "Driver.Streaming.Audio.Input", Order = 4)]
     [TestSuiteConfiguration(SupportedTests = new[] { (int)TestOrder.RtspMulticastUdp, (int)TestOrder.RtspOverHttp, (int)TestOrder.RtspOverTcp, (int)TestOrder.RtspUnicastUdp }, UnsupportedTests = new int[] { })]

@@ -2,12 +2,10 @@ using System;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using DriversTests.Common;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.Enums;
-using Lantedor.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Lantedor.UnitCertificationTool.CertificationTestEngine;
-using Lantedor.UnitCertificationTool.UnitPlugins;
-using Lantedor.UnitCertificationTool.Utils;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
+using Genetec.UnitCertificationTool.Utils;
 
 namespace DriversTests.Imaging
 {

@@ -4,12 +4,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
-using Genetec.Platform.Base.Utilities;
 using Genetec.UnitCertificationTool.CertificationTestEngine;
 using Genetec.UnitCertificationTool.Utils;
 using UnitSDK.CertificationTests.TestUtilities;
 using TestCoverageGenerator;
 using Genetec.UnitCertificationTool.ManagedOnlyUtils.EDCP;
+using UnitDriverBase;
 
 namespace DriversTests.General
 {

@@ -185,7 +185,8 @@ namespace Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums
     {
         Ok = 0,
         Fail,
-        KeepAlive
+        KeepAlive,
+        Info
     }
 
     /// <summary>

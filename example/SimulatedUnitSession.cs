@@ -44,6 +44,8 @@ namespace DriversTests.Example
 
         public static IEnumerable<string> SuiteNames => Suites.Keys;
 
+        private static int s_sessions;
+
         public SimulatedUnitSession(Action<TestEngine> configure = null)
         {
             Engine = new TestEngine(Path.Combine(AppContext.BaseDirectory, SettingsFile));
@@ -53,7 +55,8 @@ namespace DriversTests.Example
                 config.GetString("Unit.UserName"), config.GetString("Unit.Password"), config.GetString("Network.DhcpIPAddress"),
                 config.GetInt("Network.RebootDuration"));
             Camera.Start();
-            Driver = new SimulatedUnitDriver(Camera);
+            // A new driver name per session: the suites' state machine keeps the driver of the name it last saw.
+            Driver = new SimulatedUnitDriver(Camera, $"{SimulatedUnitDriver.DefaultDriverName} {Interlocked.Increment(ref s_sessions)}");
             ConnectParams = new ConnectParams
             {
                 IPv4 = config.GetString("Unit.IPAddress"),
@@ -68,9 +71,10 @@ namespace DriversTests.Example
         public SimulatedUnitDriver Driver { get; }
         public ConnectParams ConnectParams { get; }
 
-        public CameraTestSuite CreateSuite(string name)
+        public CameraTestSuite CreateSuite(string name, SimulatedUnitDriver driver = null)
         {
-            var parameters = new InitializationParameters(Driver.DriverName, ConnectParams, Driver, null);
+            driver ??= Driver;
+            var parameters = new InitializationParameters(driver.DriverName, ConnectParams, driver, null);
             return Suites[name](parameters, Engine);
         }
 

@@ -115,9 +115,9 @@ namespace ONVIFCommunicationLayer.Discovery
             {
                 // socket closed at the end of the probe
             }
-            catch (ObjectDisposedException)
+            catch (Exception ex) when (ex is ObjectDisposedException || ex is NullReferenceException)
             {
-                // socket closed at the end of the probe
+                // socket closed at the end of the probe (UdpClient.Receive throws NullReferenceException when closed meanwhile)
             }
         }
 

@@ -269,19 +269,22 @@ namespace ExtensionTests.Decoding.Video
                 m_socket.JoinMulticastGroup(listenAddress, IPAddress.Loopback);
             }
 
-            m_receiver = new Thread(Receive) { IsBackground = true, Name = "Graph RTP " + port };
+            var socket = m_socket.Client;
+            m_receiver = new Thread(() => Receive(socket)) { IsBackground = true, Name = "Graph RTP " + port };
             m_receiver.Start();
         }
 
-        private void Receive()
+        // On the Socket itself: UdpClient.Receive throws NullReferenceException once Dispose has closed the client.
+        private void Receive(Socket socket)
         {
-            var remote = new IPEndPoint(IPAddress.Any, 0);
+            var buffer = new byte[65536];
+            EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
             try
             {
                 while (true)
                 {
-                    var datagram = m_socket.Receive(ref remote);
-                    var packet = RtpPacket.Parse(datagram, datagram.Length);
+                    var length = socket.ReceiveFrom(buffer, ref remote);
+                    var packet = RtpPacket.Parse(buffer, length);
                     Graph.OnRtp(packet.Header, packet.Data);
                 }
             }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -447,13 +448,40 @@ namespace RtspClientInterop
                 "Cache-Control: no-cache\r\nContent-Length: 32767\r\nExpires: Sun, 9 Jan 1972 00:00:00 GMT\r\n" + Authorization("POST", m_path) + "\r\n");
         }
 
+        // Connects on the session's own thread (a non-blocking connect polled up to the timeout), not through the host's thread pool.
         private TcpClient Open()
         {
-            var client = new TcpClient();
-            if (!client.ConnectAsync(m_host, m_port).Wait(RequestTimeoutMs))
+            var address = IPAddress.TryParse(m_host, out var ip) ? ip : Dns.GetHostAddresses(m_host)[0];
+            var client = new TcpClient(address.AddressFamily);
+            try
+            {
+                client.Client.Blocking = false;
+                try
+                {
+                    client.Client.Connect(address, m_port);
+                }
+                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.WouldBlock || ex.SocketErrorCode == SocketError.InProgress)
+                {
+                    // connecting
+                }
+
+                if (!client.Client.Poll(RequestTimeoutMs * 1000, SelectMode.SelectWrite))
+                {
+                    throw new IOException("Could not connect to " + m_host + ":" + m_port);
+                }
+
+                var error = (SocketError)(int)client.Client.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error);
+                if (error != SocketError.Success)
+                {
+                    throw new SocketException((int)error);
+                }
+
+                client.Client.Blocking = true;
+            }
+            catch (Exception)
             {
                 client.Dispose();
-                throw new IOException("Could not connect to " + m_host + ":" + m_port);
+                throw;
             }
 
             client.ReceiveTimeout = RequestTimeoutMs;

@@ -52,7 +52,8 @@ namespace SimulatedUnit
                 while (true)
                 {
                     var datagram = socket.Receive(ref remote);
-                    var answer = Answer(datagram);
+                    // Probes from this machine only: answers never leave it.
+                    var answer = IPAddress.IsLoopback(remote.Address) ? Answer(datagram) : null;
                     if (answer != null)
                     {
                         string address;
@@ -68,9 +69,9 @@ namespace SimulatedUnit
                     }
                 }
             }
-            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+            catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is NullReferenceException)
             {
-                // stopped
+                // stopped (UdpClient.Receive throws NullReferenceException when Dispose closes it meanwhile)
             }
         }
 

@@ -3,13 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 
 namespace SimulatedUnit
 {
     /// <summary>
-    /// One pan-tilt-zoom motor. Pan and tilt are in degrees, zoom in percent of the optical range. Continuous moves
+    /// One pan-tilt-zoom motor. Pan and tilt are in degrees, zoom in steps of ZoomMin..ZoomMax (by default percent of the optical range). Continuous moves
     /// run at a speed in percent (-100..100) of the top speed; their position is computed when read. Refusals throw
-    /// <see cref="ArgumentException"/> with the reason. Not thread safe: callers hold the camera's SyncRoot.
+    /// <see cref="ArgumentException"/> with the reason, as do commands for a part the motor lacks (zoom, presets, preset
+    /// tour). Not thread safe: callers hold the camera's SyncRoot.
     /// </summary>
     public sealed class PtzMotor
     {
@@ -35,9 +37,12 @@ namespace SimulatedUnit
         public int TiltMin => -90;
         public int TiltMax => 90;
         public int ZoomMin => 0;
-        public int ZoomMax => 100;
+        public int ZoomMax { get; set; } = 100;
         public int BasePreset => 1;
         public int MaxPreset => 8;
+        public bool HasZoom { get; set; } = true;
+        public bool HasPresets { get; set; } = true;
+        public bool HasPresetTour { get; set; } = true;
         public bool IrisAuto { get; set; } = true;
         public bool PresetTourRunning { get; private set; } = true;
         public double Pan => Settle()[0];
@@ -55,14 +60,25 @@ namespace SimulatedUnit
 
         public void StopPanTilt() => Move(0, 0, null);
 
-        public void StartZoom(int speed) => Move(null, null, speed);
+        public void StartZoom(int speed) => Move(null, null, CheckZoom(speed));
 
-        public void StopZoom() => Move(null, null, 0);
+        public void StopZoom() => Move(null, null, CheckZoom(0));
 
         /// <summary>
         /// Stops every move (the motor powers down at a reboot).
         /// </summary>
         public void Halt() => Move(0, 0, 0);
+
+        /// <summary>
+        /// Whether the motor carries out the command a capability flag announces (flags of parts it lacks are false).
+        /// </summary>
+        public bool Supports(ParameterType flag) => flag switch
+        {
+            ParameterType.ZoomStartSupported or ParameterType.ZoomStopSupported => HasZoom,
+            ParameterType.PTZCommandLoadPreset or ParameterType.PTZCommandQuickSetPreset or ParameterType.PTZCommandClearPreset => HasPresets,
+            ParameterType.PresetTourStopSupported => HasPresetTour,
+            _ => true
+        };
 
         /// <summary>
         /// Moves the given axes to absolute positions (degrees, zoom percent); every position is checked first.
@@ -76,7 +92,7 @@ namespace SimulatedUnit
 
             CheckRange("pan", pan, PanMin, PanMax);
             CheckRange("tilt", tilt, TiltMin, TiltMax);
-            CheckRange("zoom", zoom, ZoomMin, ZoomMax);
+            CheckRange("zoom", CheckZoom(zoom), ZoomMin, ZoomMax);
             Settle();
             var target = new[] { pan, tilt, zoom };
             for (var axis = 0; axis < 3; axis++)
@@ -99,7 +115,7 @@ namespace SimulatedUnit
             Goto(PanMin + pan * (PanMax - PanMin) / 100, TiltMin + tilt * (TiltMax - TiltMin) / 100, ZoomMin + zoom * (ZoomMax - ZoomMin) / 100);
         }
 
-        public void GotoHome() => Goto(0, 0, ZoomMin);
+        public void GotoHome() => Goto(0, 0, HasZoom ? ZoomMin : null);
 
         public void SetPreset(int preset) => m_presets[CheckPreset(preset)] = (double[])Settle().Clone();
 
@@ -115,7 +131,7 @@ namespace SimulatedUnit
                 return false;
             }
 
-            Goto(position[0], position[1], position[2]);
+            Goto(position[0], position[1], HasZoom ? position[2] : null);
             return true;
         }
 
@@ -124,6 +140,11 @@ namespace SimulatedUnit
         /// </summary>
         public bool StopPresetTour()
         {
+            if (!HasPresetTour)
+            {
+                throw new ArgumentException(Name + " has no preset tour");
+            }
+
             var wasRunning = PresetTourRunning;
             PresetTourRunning = false;
             return wasRunning;
@@ -156,8 +177,11 @@ namespace SimulatedUnit
             return m_position;
         }
 
-        private int CheckPreset(int preset) => preset >= BasePreset && preset <= MaxPreset ? preset
+        private int CheckPreset(int preset) => !HasPresets ? throw new ArgumentException(Name + " has no presets")
+            : preset >= BasePreset && preset <= MaxPreset ? preset
             : throw new ArgumentException($"preset {preset} is out of range {BasePreset}..{MaxPreset}");
+
+        private T CheckZoom<T>(T zoom) => !HasZoom && zoom != null ? throw new ArgumentException(Name + " has no zoom") : zoom;
 
         private static void CheckRange(string what, double? value, double min, double max)
         {

@@ -307,7 +307,8 @@ namespace SimulatedUnit
                     {
                         session.Playing = CancellationTokenSource.CreateLinkedTokenSource(m_stop.Token);
                         var token = session.Playing.Token;
-                        Task.Run(() => SendRtp(session, token));
+                        // the unit's own sender thread: the host process's thread pool (its suites block pool threads) must not pace the stream
+                        new Thread(() => SendRtp(session, token)) { IsBackground = true, Name = "RTP " + session.ControlUrl }.Start();
                     }
                 }
             }
@@ -387,7 +388,7 @@ namespace SimulatedUnit
         }
 
         // Frames at the stream's rate (audio: 50 packets/s, the Format's default), each in 1 to 3 packets, the last marked; ends with the session, its connection or the server.
-        private async Task SendRtp(Session session, CancellationToken token)
+        private void SendRtp(Session session, CancellationToken token)
         {
             var format = session.Format;
             var clock = Stopwatch.StartNew();
@@ -426,9 +427,9 @@ namespace SimulatedUnit
 
                     session.Timestamp += (uint)(format.ClockRate / format.FrameRate);
                     var wait = (frame + 1) * 1000.0 / format.FrameRate - clock.Elapsed.TotalMilliseconds;
-                    if (wait > 0)
+                    if (wait > 0 && token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(wait)))
                     {
-                        await Task.Delay(TimeSpan.FromMilliseconds(wait), token);
+                        return;
                     }
                 }
             }

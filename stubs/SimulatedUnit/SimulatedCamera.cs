@@ -31,7 +31,7 @@ namespace SimulatedUnit
         public string Name { get; }
         public string Path { get; }                 // URI path without leading '/', e.g. "video/1/1"
         public string Codec { get; set; }           // video codec, or the current audio data format
-        public string[] ConnectionTypes { get; }    // unicast_udp, multicast_udp, rtsp_tcp, rtsp_http
+        public string[] ConnectionTypes { get; set; } // unicast_udp, multicast_udp, rtsp_tcp, rtsp_http
         public string MulticastAddress { get; set; } = string.Empty;
         public int MulticastPort { get; set; }
     }
@@ -57,7 +57,7 @@ namespace SimulatedUnit
         public int MinBitRate { get; } = 64;        // kbit/s
         public int MaxBitRate { get; }
         public int BitRate { get; set; }
-        public bool GopSupported { get; }
+        public bool GopSupported { get; set; }
         public int GopFrames { get; set; }          // frames from one key frame to the next
     }
 
@@ -74,7 +74,7 @@ namespace SimulatedUnit
         }
 
         public string[] DataFormats { get; set; }
-        public int[] SamplingRates { get; }         // empty: not settable
+        public int[] SamplingRates { get; set; }    // empty: not settable
         public int SamplingRate { get; set; }
         public int[] BitRates { get; }              // empty: not settable
         public int BitRate { get; set; }
@@ -145,7 +145,7 @@ namespace SimulatedUnit
                 new AudioInput(0, "audio/in/1", "G711,AAC", "8000,16000,32000,48000", "32000,64000,128000", all),
                 new AudioInput(1, "audio/in/2", "AAC,G711", "16000,48000", "64000,128000", "unicast_udp,rtsp_tcp")
             };
-            AudioOutputs = new[] { new MediaEndpoint(0, "Audio output 1", "audio/out/1", "G711", "unicast_udp,multicast_udp,rtsp_tcp") };
+            AudioOutputs = new[] { new MediaEndpoint(0, "Audio output 1", "audio/out/1", "G711", all) };
             PtzMotors = new[] { new PtzMotor(0) };
         }
 
@@ -159,6 +159,7 @@ namespace SimulatedUnit
         public Guid Guid { get; } = Guid.NewGuid();       // the unit entity and its WS-Discovery UUID
         public string Model { get; }
         public string FirmwareVersion { get; private set; }
+        public bool FirmwareUpgradeSupported { get; set; } = true;   // published as FirmwareUpgradeSupport
         public string Address { get; private set; }
         public string SubnetMask { get; private set; }
         public string Gateway { get; private set; }
@@ -174,7 +175,7 @@ namespace SimulatedUnit
         public IReadOnlyList<VideoEncoder> VideoEncoders { get; }
         public IReadOnlyList<AudioInput> AudioInputs { get; }
         public IReadOnlyList<MediaEndpoint> AudioOutputs { get; }
-        public IReadOnlyList<PtzMotor> PtzMotors { get; }
+        public IReadOnlyList<PtzMotor> PtzMotors { get; set; }
 
         public IEnumerable<MediaEndpoint> MediaEndpoints =>
             VideoEncoders.SelectMany(e => e.Streams).Cast<MediaEndpoint>().Concat(AudioInputs).Concat(AudioOutputs);

@@ -319,7 +319,7 @@ namespace SimulatedUnit
                 (P.Ipv4Address, Camera.Address), (P.SubnetMask, Camera.SubnetMask), (P.Network_Gateway, Camera.Gateway),
                 (P.Network_PrefixLength, BitOperations.PopCount(Bits(Camera.SubnetMask))), (P.Network_DhcpEnable, Camera.DhcpEnabled),
                 (P.Network_SetIpv4Address, true), (P.Network_SetDhcpStatus, true), (P.Unit_RebootSupportedCap, true),
-                (P.General_FirmwareVersion, Camera.FirmwareVersion), (P.FirmwareUpgradeSupport, true), (P.Network_Uuid, Camera.Guid));
+                (P.General_FirmwareVersion, Camera.FirmwareVersion), (P.FirmwareUpgradeSupport, Camera.FirmwareUpgradeSupported), (P.Network_Uuid, Camera.Guid));
             foreach (var encoder in Camera.VideoEncoders)
             {
                 var imaging = Imaging.SelectMany(setting => new (P, object)[]
@@ -359,10 +359,10 @@ namespace SimulatedUnit
                 Media(output, (P.AudioIn_AudioDataFormats, output.Codec), (P.Driver_CurrentDataFormat, output.Codec)))));
             foreach (var motor in Camera.PtzMotors)
             {
-                unit.SubEntities.Add(Caps(motor.Guid, EntityType.PTZ, motor.Number, motor.Name, PtzCommands.Select(command => (command, (object)true)).Concat(new (P, object)[]
+                unit.SubEntities.Add(Caps(motor.Guid, EntityType.PTZ, motor.Number, motor.Name, PtzCommands.Select(command => (command, (object)motor.Supports(command))).Concat(new (P, object)[]
                 {
                     (P.MotorIndex, motor.Number), (P.PtzPanMin, motor.PanMin), (P.PtzPanMax, motor.PanMax), (P.PtzMinTilt, motor.TiltMin),
-                    (P.PtzMaxTilt, motor.TiltMax), (P.PtzBasePreset, motor.BasePreset), (P.PtzMaxPreset, motor.MaxPreset),
+                    (P.PtzMaxTilt, motor.TiltMax), (P.PtzBasePreset, motor.HasPresets ? motor.BasePreset : null), (P.PtzMaxPreset, motor.HasPresets ? motor.MaxPreset : null),
                     (P.PanPosition, (int)Math.Round(motor.Pan)), (P.TiltPosition, (int)Math.Round(motor.Tilt)), (P.ZoomPosition, (int)Math.Round(motor.Zoom))
                 }).ToArray()));
             }

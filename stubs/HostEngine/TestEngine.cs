@@ -187,8 +187,6 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
     public class TestEngine
     {
         private int m_progressPercentage;
-        private readonly StringBuilder m_sessionLog = new StringBuilder();
-        private readonly object m_sessionLogLock = new object();
 
         public TestEngine(string settingsPath)
         {
@@ -214,20 +212,6 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
         {
             get { return m_progressPercentage; }
             set { m_progressPercentage = Math.Max(0, Math.Min(100, value)); }
-        }
-
-        /// <summary>
-        /// Suite-level messages of every run (what suites log during SetupAsync and TearDownAsync, and their failures).
-        /// </summary>
-        public string SessionLog
-        {
-            get
-            {
-                lock (m_sessionLogLock)
-                {
-                    return m_sessionLog.ToString();
-                }
-            }
         }
 
         public void SetProgress(string stepName, int percentage)
@@ -309,7 +293,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
                 suite.WriteLog($"FAILURE: {suiteName} setup failed: {setupFailure}", 0);
             }
 
-            AppendSessionLog(suiteName, "SetupAsync", suite.TakeLog());
+            suite.TakeLog();
 
             try
             {
@@ -342,7 +326,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
                     suite.WriteLog($"FAILURE: {suiteName} teardown failed: {TestCaseException.Unwrap(exception).Message}", 0);
                 }
 
-                AppendSessionLog(suiteName, "TearDownAsync", suite.TakeLog());
+                suite.TakeLog();
                 TestSessionEnded?.Invoke(this, EventArgs.Empty);
             }
 
@@ -396,20 +380,6 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             }
 
             return new TestRun(suiteName, test.Name, test.Method.Name, test.Order, status, result, log.ToString());
-        }
-
-        private void AppendSessionLog(string suiteName, string step, string text)
-        {
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                return;
-            }
-
-            lock (m_sessionLogLock)
-            {
-                m_sessionLog.AppendLine($"{suiteName} :: {step}");
-                m_sessionLog.Append(text);
-            }
         }
 
         private static List<TestMethod> FindTests(CameraTestSuite suite)

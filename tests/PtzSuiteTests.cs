@@ -28,8 +28,10 @@ namespace DriversTests.Tests
         public async Task Continuous_move_passes_and_moves_the_motor_that_way(string test, int pan, int tilt, int zoom)
         {
             Motor.Goto(0, 0, 50);
-            await Ptz(ResultStatus.Passed, test);
+            var run = await Ptz(ResultStatus.Passed, test);
             Assert.Equal((pan, tilt, zoom), (Math.Sign(Motor.Pan), Math.Sign(Motor.Tilt), Math.Sign(Motor.Zoom - 50)));
+            foreach (var speed in new[] { "Low speed : -?20", "Medium speed : -?50", "High speed : -?100" })
+                Assert.Matches(speed + @"\b", run.Log);
         }
 
         [Theory]

@@ -165,8 +165,8 @@ The test validate that no error is received.";
             m_ptzSpeeds = new List<PtzSpeed>
             {
                 new PtzSpeed(m_engine.Config.GetInt("Onvif.Ptz.LowSpeed"), "Low speed"),
-                new PtzSpeed(m_engine.Config.GetInt("Onvif.Ptz.LowSpeed"), "Medium speed"),
-                new PtzSpeed(m_engine.Config.GetInt("Onvif.Ptz.LowSpeed"), "High speed"),
+                new PtzSpeed(m_engine.Config.GetInt("Onvif.Ptz.MediumSpeed"), "Medium speed"),
+                new PtzSpeed(m_engine.Config.GetInt("Onvif.Ptz.HighSpeed"), "High speed"),
             };
 
             m_operationWaitTime = 2000;

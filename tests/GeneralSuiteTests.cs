@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
 using Genetec.UnitCertificationTool.Utils;
+using Genetec.UnitDrivers.Base.ComAdapters;
 using Microsoft.Ccr.Core;
 using SimulatedUnit;
 using UnitDriverBase;
@@ -50,6 +51,48 @@ namespace DriversTests.Tests
             var run = await AssertStatus(ResultStatus.Failed, "General", "SendPingCommand", new FailTracingDriver(Camera));
             Assert.Contains("Fail: traced failure", run.Log);
             Assert.Contains("Ping command was not successfully sent.", run.Log);
+        }
+
+        [Fact]
+        public async Task A_second_suite_for_the_same_driver_initializes_it_again()
+        {
+            var driver = new DisposeTrackingDriver(Camera);
+            await AssertStatus(ResultStatus.Passed, "General", "Connect", driver);
+            await AssertStatus(ResultStatus.Passed, "General", "Connect", driver);
+        }
+
+        /// <summary>
+        /// Refuses to connect once disposed, until initialized again.
+        /// </summary>
+        private class DisposeTrackingDriver : SimulatedUnitDriver
+        {
+            private bool m_disposed;
+
+            public DisposeTrackingDriver(SimulatedCamera camera) : base(camera, "DisposeTracking")
+            {
+            }
+
+            public override void Init(IUnitDriverCallbacks callbacks, DispatcherQueue dispatcherQueue)
+            {
+                base.Init(callbacks, dispatcherQueue);
+                m_disposed = false;
+            }
+
+            public override void Dispose()
+            {
+                m_disposed = true;
+                base.Dispose();
+            }
+
+            protected override IEnumerator<ITask> DoConnect(Guid unitGuid, ConnectParams connectParams, ResponseMsg responseMsg)
+            {
+                if (m_disposed)
+                {
+                    throw new ObjectDisposedException(DriverName);
+                }
+
+                return base.DoConnect(unitGuid, connectParams, responseMsg);
+            }
         }
 
         /// <summary>

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
+using DriversTests.Example;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums;
 using Genetec.DeviceIntegration.UnitDrivers.Interfaces.XmlInterface;
+using Genetec.UnitCertificationTool.CertificationTestEngine;
 using Genetec.UnitCertificationTool.Utils;
 using Microsoft.Ccr.Core;
 using SimulatedUnit;
@@ -23,14 +26,14 @@ namespace DriversTests.Tests
         [InlineData("Imaging", "Change All", @"Video encoder 1: VideoInput_Brightness=\d+, VideoInput_Saturation=\d+, VideoInput_Contrast=\d+ applied")]
         [InlineData("Video", "ChangeVideoResolution", @"Stream 2: (VideoInput_Stream_Resolution|RESOLUTION)=320x240 applied")]
         [InlineData("Video", "ChangeVideoQuality", @"Stream 1: (VideoInput_Stream_Framerate|FRAMERATE)=10, VideoInput_Stream_BitRate=800, (VideoInput_Stream_IPFrameInterval|ENCODER_GOP)=80, VideoInput_Stream_GopSize=8 applied")]
-        [InlineData("Video", "ChangeFrameRate", @"Stream 2: (VideoInput_Stream_Framerate|FRAMERATE)=4 applied")]
+        [InlineData("Video", "ChangeFrameRate", @"Stream 2: (VideoInput_Stream_Framerate|FRAMERATE)=10 applied")]   // the middle of 2,4,10,15,30
         [InlineData("Video", "ChangeBitRate", "Stream 2: VideoInput_Stream_BitRate=2048 applied")]
         [InlineData("Video", "ChangeKeyframeIntervalSeconds", "Stream 1: VideoInput_Stream_GopSize=20 applied")]
         [InlineData("Video", "ChangeKeyframeIntervalImages", @"Stream 1: (VideoInput_Stream_IPFrameInterval|ENCODER_GOP)=600 applied")]
         [InlineData("Video", "SetCustomVideoQuality", @"Stream 1: VideoInput_Stream_BitRate=\d+, (VideoInput_Stream_Framerate|FRAMERATE)=\d+, VideoInput_Stream_GopSize=\d+ applied")]
         [InlineData("Audio", "ChangeInputDataFormat", @"Audio input 2: (Driver_RTSP_AudioDataFormats|AudioIn_AudioDataFormats)=G711 applied")]
         [InlineData("Audio", "ChangeInputSamplingRate", "Audio input 1: AudioIn_AACSamplingRate=32000 applied")]
-        [InlineData("Audio", "ChangeInputBitRate", "Audio input 2: AudioIn_AACBitRates=128000 applied")]
+        [InlineData("Audio", "ChangeInputBitRate", "Audio input 2: AudioIn_AACBitRate=128000 applied")]
         public async Task Job_passes_and_the_unit_applies_the_value(string suite, string test, string applied)
         {
             var run = await AssertStatus(ResultStatus.Passed, suite, test);
@@ -53,13 +56,43 @@ namespace DriversTests.Tests
         [Theory]
         [InlineData("Imaging", "Change Contrast", "Failed - Set Contrast to minimum value: 0")]
         [InlineData("Imaging", "Change All", "VideoInput_Contrast is not a setting of Video encoder 2")]
+        [InlineData("Imaging", "Change All", "FAILURE: Could not change custom imaging attributes successfully.")]
         [InlineData("Video", "ChangeVideoResolution", "Setting resolution 1920x1080... Failed")]
+        [InlineData("Video", "ChangeBitRate", "Bitrate: 16384... Failed")]   // after the minimum and half the maximum passed
         [InlineData("Audio", "ChangeInputSamplingRate", "Sampling rate: 96000 ... Failed")]
         public async Task A_value_the_unit_refuses_fails_the_job(string suite, string test, string logged)
         {
             var run = await AssertStatus(ResultStatus.Failed, suite, test, new OverAnnouncingDriver(Camera));
             Assert.Contains("Fail: SetConfig: ", run.Log);
             Assert.Contains(logged, run.Log);
+        }
+
+        [Fact]
+        public async Task A_refused_sampling_rate_after_an_input_without_sampling_rates_fails_the_job()
+        {
+            Camera.AudioInputs[0].SamplingRates = Array.Empty<int>();
+            var run = await AssertStatus(ResultStatus.Failed, "Audio", "ChangeInputSamplingRate", new OverAnnouncingDriver(Camera));
+            Assert.Contains("Couldn't find parameter AudioInput_SamplingRateSupported or is set to false.", run.Log);
+            Assert.Contains("Sampling rate: 96000 ... Failed", run.Log);
+        }
+
+        // Input 1 does not stream over TCP: the format refused last is the job's last step.
+        [Fact]
+        public async Task A_refused_data_format_fails_the_audio_input_streaming_job()
+        {
+            Camera.AudioInputs[0].ConnectionTypes = new[] { "unicast_udp" };
+            var run = await AssertStatus(ResultStatus.Failed, "AudioInputStreaming", "RtspOverTcp", new OverAnnouncingDriver(Camera));
+            Assert.Contains("FAILURE: Failed to set audio settings for audio input 2", run.Log);
+        }
+
+        [Theory]
+        [InlineData("ChangeKeyframeIntervalSeconds")]
+        [InlineData("ChangeKeyframeIntervalImages")]
+        public async Task Key_frame_interval_job_fails_on_a_null_encoder_list(string test)
+        {
+            var run = await Session.Engine.RunTestAsync(new CapabilitylessVideoSuite(Session), test, CancellationToken.None);
+            Assert.True(run.Status == ResultStatus.Failed, run.Log);
+            Assert.Contains("FAILURE: Video encoder capabilities list is null.", run.Log);
         }
 
         // Contrast on no encoder, key frame interval on no stream, sampling rates on input 2 only, one data format on input 1.
@@ -82,8 +115,32 @@ namespace DriversTests.Tests
         }
 
         /// <summary>
-        /// Announces more than the camera has: contrast on every encoder, a 1920x1080 resolution first on every stream,
-        /// a 96000 Hz sampling rate on every input. The camera refuses them.
+        /// A Video suite's subclass whose key frame interval jobs run after the capabilities were cleared.
+        /// </summary>
+        private sealed class CapabilitylessVideoSuite : VideoSuite
+        {
+            public CapabilitylessVideoSuite(SimulatedUnitSession session)
+                : base(new InitializationParameters(session.Driver.DriverName, session.ConnectParams, session.Driver, null), session.Engine)
+            {
+            }
+
+            public override Task<AbsTestResult> ChangeKeyframeIntervalSecondsTest(CancellationToken cancellationToken)
+            {
+                m_stateMachine.ClearCapabilities();
+                return base.ChangeKeyframeIntervalSecondsTest(cancellationToken);
+            }
+
+            public override Task<AbsTestResult> ChangeKeyframeIntervalImagesTest(CancellationToken cancellationToken)
+            {
+                m_stateMachine.ClearCapabilities();
+                return base.ChangeKeyframeIntervalImagesTest(cancellationToken);
+            }
+        }
+
+        /// <summary>
+        /// Announces more than the camera has: contrast on every encoder, a 1920x1080 resolution first and twice the
+        /// maximum bit rate on every stream, a 96000 Hz sampling rate and an OPUS data format on every input. The camera
+        /// refuses them.
         /// </summary>
         private class OverAnnouncingDriver : SimulatedUnitDriver
         {
@@ -103,7 +160,9 @@ namespace DriversTests.Tests
                 {
                     Announce(entity, ParameterType.VideoInput_ContrastSupported, _ => "true");
                     Announce(entity, ParameterType.AudioIn_AACSamplingRates, rates => rates + ",96000");
+                    Announce(entity, ParameterType.AudioIn_AudioDataFormats, formats => formats + ",OPUS");
                     entity.SubEntities.ForEach(stream => Announce(stream, ParameterType.VideoInput_Stream_AvailResolutions, list => "1920x1080," + list));
+                    entity.SubEntities.ForEach(stream => Announce(stream, ParameterType.VideoInput_Stream_MaxBitRate, max => (2 * int.Parse(max)).ToString()));
                 }
             }
 

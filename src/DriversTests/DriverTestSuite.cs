@@ -402,6 +402,7 @@ namespace DriversTests
 
             DebugTrace.UnsubscribeListener(m_stateMachine.Driver.DriverName);
             m_debugTraceListener.OnDebugTrace -= OnDebugTrace;
+            m_stateMachine.Dispose();
         }
 
         #endregion
@@ -882,7 +883,7 @@ namespace DriversTests
 
         protected void OnDebugTrace(Guid unitGuid, ResponseParams responseParams)
         {
-            if (m_driverTraces != null && m_driverTraces.ContainsKey(m_currentTest)) 
+            if (m_driverTraces != null && m_currentTest != null && m_driverTraces.ContainsKey(m_currentTest)) 
             {
                 m_driverTraces[m_currentTest].Enqueue($"{responseParams.StatusCode}: {responseParams.StatusDetails}");
             }

@@ -68,6 +68,7 @@ namespace Genetec.DeviceIntegration.UnitDrivers.Interfaces.Enums
         // Audio
         AudioIn_AACSamplingRate,
         AudioIn_AACSamplingRates,
+        AudioIn_AACBitRate,
         AudioIn_AACBitRates,
         AudioIn_SamplingRateSupported,
         AudioIn_BitRateSupported,

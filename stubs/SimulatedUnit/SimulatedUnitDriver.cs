@@ -352,7 +352,7 @@ namespace SimulatedUnit
                     (P.AudioIn_AudioDataFormats, string.Join(",", input.DataFormats)), (P.Driver_CurrentDataFormat, input.Codec),
                     (P.AudioIn_SamplingRateSupported, rates), (P.AudioIn_BitRateSupported, bitRates),
                     (P.AudioIn_AACSamplingRates, rates ? string.Join(",", input.SamplingRates) : null), (P.AudioIn_AACSamplingRate, rates ? input.SamplingRate : null),
-                    (P.AudioIn_AACBitRates, bitRates ? string.Join(",", input.BitRates) : null))));
+                    (P.AudioIn_AACBitRates, bitRates ? string.Join(",", input.BitRates) : null), (P.AudioIn_AACBitRate, bitRates ? input.BitRate : null))));
             }
 
             unit.SubEntities.AddRange(Camera.AudioOutputs.Select(output => Caps(output.Guid, EntityType.AudioOutput, output.Number, output.Name,
@@ -409,7 +409,7 @@ namespace SimulatedUnit
                 P.VideoInput_Stream_GopSize => Set(Number(Require(caps, P.VideoInput_Stream_GopSizeSupported, pair), 1, 60), v => stream.GopFrames = v * stream.FrameRate),
                 P.AudioIn_AudioDataFormats or P.Driver_CurrentDataFormat => Set(OneOf(caps, P.AudioIn_AudioDataFormats, pair), v => endpoint.Codec = v),
                 P.AudioIn_AACSamplingRate => Set(int.Parse(OneOf(caps, P.AudioIn_AACSamplingRates, pair)), v => input.SamplingRate = v),
-                P.AudioIn_AACBitRates => Set(int.Parse(OneOf(caps, P.AudioIn_AACBitRates, pair)), v => input.BitRate = v),
+                P.AudioIn_AACBitRate => Set(int.Parse(OneOf(caps, P.AudioIn_AACBitRates, pair)), v => input.BitRate = v),
                 P.VideoInput_Brightness or P.VideoInput_Saturation or P.VideoInput_Contrast =>
                     Set(Number(Require(caps, imaging.Flag, pair), 0, 100), v => ((VideoEncoder)entity).Imaging[imaging.Name] = v),
                 P.Driver_RTSP_MulticastAddress => Set(Ipv4(Require(caps, P.Driver_RTSP_ConnectionTypes, pair).Value, pair.Param, true), v => endpoint.MulticastAddress = v),

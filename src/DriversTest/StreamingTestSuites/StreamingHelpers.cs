@@ -275,7 +275,6 @@ namespace DriversTests.Streaming
                     {
                         Client = {ReceiveTimeout = receiveTimeout}
                     };
-                    udpClient.JoinMulticastGroup(IPAddress.Parse(listeningAddress));
                     udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     bindingAddress = IPAddress.Any;
                 }
@@ -291,6 +290,10 @@ namespace DriversTests.Streaming
 
                 var localEndpoint = new IPEndPoint(bindingAddress, listeningPort);
                 udpClient.Client.Bind(localEndpoint);
+                if (multicast)
+                {
+                    udpClient.JoinMulticastGroup(IPAddress.Parse(listeningAddress));
+                }
 
                 for (var i = 0; i < 3; i++)
                 {

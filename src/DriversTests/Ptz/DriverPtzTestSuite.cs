@@ -286,7 +286,7 @@ namespace DriversTests.Ptz
 
                             ptzCommands.Add(
                                 async (speed1, speed2) =>
-                                await DoPanTilt(speed1.Speed.ToString(CultureInfo.InvariantCulture), (-1 * speed2.Speed).ToString(CultureInfo.InvariantCulture), 20, ptzCaps, intermediateResult, cancellationToken));
+                                await DoPanTilt((-1 * speed1.Speed).ToString(CultureInfo.InvariantCulture), (-1 * speed2.Speed).ToString(CultureInfo.InvariantCulture), 20, ptzCaps, intermediateResult, cancellationToken));
 
                             ptzCommands.Add(
                                 async (speed1, speed2) =>

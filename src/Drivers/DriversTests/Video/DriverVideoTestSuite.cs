@@ -110,7 +110,7 @@ namespace DriversTests.Video
                                 setConfigParams.EntityGuid = stream.Guid;
                                 ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -124,7 +124,7 @@ namespace DriversTests.Video
                                 setConfigParams.EntityGuid = stream.Guid;
                                 status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -196,8 +196,8 @@ namespace DriversTests.Video
                             if (!stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MinBitRate, out int minBitrate) || !stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MaxBitRate, out int maxBitrate))
                             {
                                 LogNotSupported("Min bitrate or max bitrate were not found in the StreamCaps.");
-                                result.Status = ResultStatus.Success;
-                                return result;
+                                result.Status = result.Status == ResultStatus.NotSupported ? ResultStatus.Success : result.Status;
+                                continue;
                             }
                             string[] frameRates = stream.Params[ParameterType.VideoInput_Stream_AvailFrameRate].Value.Split(',');
 
@@ -231,7 +231,7 @@ namespace DriversTests.Video
 
                                     ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                    if (result.Status == ResultStatus.NotSupported)
+                                    if (result.Status != ResultStatus.Failure)
                                     {
                                         result.Status = status;
                                     }
@@ -307,7 +307,7 @@ namespace DriversTests.Video
                             setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_Framerate, frameRateList[0]));
                             ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }
@@ -318,7 +318,7 @@ namespace DriversTests.Video
                             cancellationToken.ThrowIfCancellationRequested();
                             setConfigParams = new SetConfigParams { EntityGuid = stream.Guid };
                             //Get the middle value of all the data
-                            int middle = (frameRateList.Length / 2) - 1;
+                            int middle = frameRateList.Length / 2;
 
                             if (middle < 0)
                             {
@@ -328,7 +328,7 @@ namespace DriversTests.Video
                             setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_Framerate, frameRateList[middle]));
                             status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }
@@ -339,7 +339,7 @@ namespace DriversTests.Video
                             setConfigParams = new SetConfigParams { EntityGuid = stream.Guid };
                             setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_Framerate, frameRateList[frameRateList.Length - 1]));
                             status = await DoSetConfig(setConfigParams, cancellationToken);
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }
@@ -409,8 +409,8 @@ namespace DriversTests.Video
                             if (!stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MinBitRate, out int minBitrate) || !stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MaxBitRate, out int maxBitrate))
                             {
                                 LogNotSupported("Min bitrate or max bitrate were not found in the StreamCaps", 1);
-                                result.Status = ResultStatus.Success;
-                                return result;
+                                result.Status = result.Status == ResultStatus.NotSupported ? ResultStatus.Success : result.Status;
+                                continue;
                             }
 
                             //Testing minimum bitrate
@@ -418,7 +418,7 @@ namespace DriversTests.Video
                             setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_BitRate, minBitrate.ToString(CultureInfo.InvariantCulture)));
                             ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }
@@ -433,7 +433,7 @@ namespace DriversTests.Video
                             setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_BitRate, (maxBitrate / 2).ToString(CultureInfo.InvariantCulture)));
                             status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }
@@ -446,7 +446,7 @@ namespace DriversTests.Video
                             setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_BitRate, maxBitrate.ToString(CultureInfo.InvariantCulture)));
                             status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }
@@ -509,7 +509,7 @@ namespace DriversTests.Video
                                 setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_GopSize, "1"));
                                 ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -523,7 +523,7 @@ namespace DriversTests.Video
                                 setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_GopSize, "10"));
                                 status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -536,7 +536,7 @@ namespace DriversTests.Video
                                 setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_GopSize, "20"));
                                 status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -566,7 +566,7 @@ namespace DriversTests.Video
                     }
                 }
 
-                if (allStreamsNotSupported)
+                if (allStreamsNotSupported && m_stateMachine.VideoEncoderCapsList != null)
                 {
                     LogNotSupported("All Streams are not supported.");
                     result.Status = ResultStatus.Success;
@@ -610,7 +610,7 @@ namespace DriversTests.Video
                                 setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_IPFrameInterval, "1"));
                                 ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -624,7 +624,7 @@ namespace DriversTests.Video
                                 setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_IPFrameInterval, "300"));
                                 status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -637,7 +637,7 @@ namespace DriversTests.Video
                                 setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_IPFrameInterval, "600"));
                                 status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                                if (result.Status == ResultStatus.NotSupported)
+                                if (result.Status != ResultStatus.Failure)
                                 {
                                     result.Status = status;
                                 }
@@ -667,7 +667,7 @@ namespace DriversTests.Video
                     }
                 }
 
-                if (allStreamsNotSupported)
+                if (allStreamsNotSupported && m_stateMachine.VideoEncoderCapsList != null)
                 {
                     LogNotSupported("All Streams are not supported.");
                     result.Status = ResultStatus.Success;
@@ -707,8 +707,8 @@ namespace DriversTests.Video
                             if (!stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MinBitRate, out int minBitrate) || !stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MaxBitRate, out int maxBitrate))
                             {
                                 LogNotSupported("Min bitrate or max bitrate were not found in the StreamCaps");
-                                result.Status = ResultStatus.Success;
-                                return result;
+                                result.Status = result.Status == ResultStatus.NotSupported ? ResultStatus.Success : result.Status;
+                                continue;
                             }
 
                             Random randomValues = new Random();
@@ -735,7 +735,7 @@ namespace DriversTests.Video
 
                             ResultStatus status = await DoSetConfig(setConfigParams, cancellationToken);
 
-                            if (result.Status == ResultStatus.NotSupported)
+                            if (result.Status != ResultStatus.Failure)
                             {
                                 result.Status = status;
                             }

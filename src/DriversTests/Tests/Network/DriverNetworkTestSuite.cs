@@ -234,7 +234,7 @@ namespace DriversTests.Network
                         }
                         else
                         {
-                            setConfigParamsCommand.Params.Add(new ParamValuePair(ParameterType.Network_SubnetMask, alternativeSubnetMask));
+                            setConfigParamsCommand.Params.Add(new ParamValuePair(ParameterType.SubnetMask, alternativeSubnetMask));
                         }
                     }
                     catch (ConfigurableParameterException)
@@ -737,7 +737,7 @@ namespace DriversTests.Network
 
             var i = 0;
             var pingReply = default(PingReply);
-            var pingSender = new Ping();
+            using var pingSender = new Ping();
 
             // Repeat ping until reply from IP address still unavailable or maximum tries exceeded
             do

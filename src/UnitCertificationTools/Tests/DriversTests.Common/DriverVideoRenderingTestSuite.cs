@@ -293,7 +293,10 @@ namespace  DriversTests.Rendering
                     if (nbBadRtpPackets > 0)
                     {
                         desc.AppendLine("WARNING: " + $"Received {nbBadRtpPackets} RTP packets with missing data. Please verify the network trace.");
-                        result.Status = ResultStatus.WARNING;
+                        if (result.Status == ResultStatus.SUCCESS)
+                        {
+                            result.Status = ResultStatus.WARNING;
+                        }
                     }
 
                     if (renderingEngine.Renderer.ContainsErrors())

@@ -28,6 +28,10 @@ namespace DriversTests
 
         public void Initialize(Genetec.UnitDrivers.Base.AbstractUnitDrivers.IUnitDriver driver, Genetec.UnitDrivers.Base.ComAdapters.IUnitDriverCallbacks callbacks, Genetec.UnitCertificationTool.CertificationTestEngine.TestEngine testEngine, string testDriverName)
         {
+            if (m_testEngine != testEngine)
+            {
+                testEngine.TestSessionEnded += EngineStopped;      // add events listeners
+            }
             m_testEngine = testEngine;
             if (!IsInitialized)
             {
@@ -45,8 +49,6 @@ namespace DriversTests
                 Driver.Init(DriverCallbacks, DispatcherQueue);
 
                 // Flags
-                testEngine.TestSessionEnded += EngineStopped;      // add events listeners
-
                 IsInitialized = true;
                 IsDisposed = false;
                 State = UnitStates.UNINITIALIZED;

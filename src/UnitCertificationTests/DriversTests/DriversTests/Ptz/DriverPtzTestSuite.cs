@@ -53,7 +53,7 @@ namespace DriversTests.Ptz
                         // Sanity check to send the device to the middle tilt
                         cancellationToken.ThrowIfCancellationRequested();
                         Command gotoMiddleTiltCmd = new Command { CommandType = CommandType.CmdPtzGoto };
-                        gotoMiddleTiltCmd.Params.Add(new ParamValuePairResponse(ParameterType.PtzGotoVerticalPosition, (maxTilt / 2).ToString(CultureInfo.InvariantCulture)));
+                        gotoMiddleTiltCmd.Params.Add(new ParamValuePairResponse(ParameterType.PtzGotoVerticalPosition, ((minTilt + maxTilt) / 2).ToString(CultureInfo.InvariantCulture)));
                         gotoMiddleTiltCmd.Params.Add(new ParamValuePairResponse(ParameterType.PtzCapsCommandEntityNumber, ptzCap.NumberZeroBased.ToString(CultureInfo.InvariantCulture)));
                         result = await DoPtzCommand(ParameterType.PtzCapsType, ptzCap, gotoMiddleTiltCmd.CommandType, gotoMiddleTiltCmd, cancellationToken);
                         if (testResult.Status == ResultStatus.Testing) // Cancel wait time if command has been aborted
@@ -62,7 +62,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             testResult.Status = result;
                         }
-                        Log($"Testing middle tilt: {maxTilt / 2} ... {result}", 1);
+                        Log($"Testing middle tilt: {(minTilt + maxTilt) / 2} ... {result}", 1);
 
                         // Sanity check to send the device to the maximum tilt
                         cancellationToken.ThrowIfCancellationRequested();

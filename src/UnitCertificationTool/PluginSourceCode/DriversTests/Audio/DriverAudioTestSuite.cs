@@ -170,7 +170,7 @@ namespace DriversTests.Audio
                                     };
 
                                     ResultStatus result = await DoSetConfig(setConfigParams, cancellationToken);
-                                    if (testResult.Status == ResultStatus.Pending)
+                                    if (testResult.Status == ResultStatus.Pending || result == ResultStatus.Error)
                                     {
                                         testResult.Status = result;
                                     }
@@ -261,10 +261,10 @@ namespace DriversTests.Audio
                                     var setConfigParams = new SetConfigParams
                                     {
                                         EntityGuid = audioInputCaps.Guid,
-                                        Params = { new ParamValuePairResponse(ParameterType.AudioIn_AACBitRates, bitRate) }
+                                        Params = { new ParamValuePairResponse(ParameterType.AudioIn_AACBitRate, bitRate) }
                                     };
                                     ResultStatus result = await DoSetConfig(setConfigParams, cancellationToken);
-                                    if (testResult.Status == ResultStatus.Pending)
+                                    if (testResult.Status == ResultStatus.Pending || result == ResultStatus.Error)
                                     {
                                         testResult.Status = result;
                                     }

@@ -210,13 +210,14 @@ namespace DriversTests.Streaming
                         var status = await this.DoSetConfig(setConfigCommand, cancellationToken);
                         if (status != Utils.ResultStatus.Pass)
                         {
+                            result.AddIntermediateResult(new TestResult() { Status = Utils.ResultStatus.Fail });
                             this.LogFailure(string.Format("Failed to set audio settings for audio input {0}", indexAudioInput), 1);
                             this.LogFailure(string.Format("Data format: {0} IP: {1} Port: {2})", dataFormat, multicastAddress, port), 2);
                         }
                         else
                         {
                             m_engine.ProgressPercentage = ((indexAudioFormat) * 100 / dataFormatArray.Length + (indexAudioInput - 1) * 100) / audioInputs.Count;
-                            m_engine.ProgressStepName = String.Format("{0} > Streaming test data format {1} ({2} of {3})", inputString, dataFormat, indexAudioFormat, dataFormatArray.Length);
+                            m_engine.ProgressStepName = String.Format("{0} > Streaming test data format {1} ({2} of {3})", inputString, dataFormat, indexAudioFormat + 1, dataFormatArray.Length);
                             ++indexAudioFormat;
                             var mediaFormat = StreamingHelpers.CodecToMediaFormat(dataFormat);
                             var networkInt = StreamingHelpers.ConnectionTypeToString(connectionType);

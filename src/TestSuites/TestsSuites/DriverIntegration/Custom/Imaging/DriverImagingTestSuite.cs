@@ -243,10 +243,14 @@ namespace DriversTests.Imaging
                                 sb.AppendLine("\tContrast: NOT SUPPORTED - Couldn't find parameter VideoInput_ContrastSupported or set to false.");
                             }
 
+                            LogAppend(sb.ToString());
                             ResultStatus testResultStatus = await DoSetConfig(setConfig, cancellationToken);
                             if (result.Status == ResultStatus.NotTested)
                             {
                                 result.Status = testResultStatus;
+                            }
+                            if (testResultStatus == ResultStatus.Success)
+                            {
                                 LogSuccess("Changed custom imaging attributes successfully.");
                             }
                             else

@@ -52,7 +52,7 @@ namespace DriversTests.Ptz
 
                         testCommand = new Command { CommandType = CommandType.PtzPan };
                         testCommand.Params.Add(new ParamValuePairResponse(ParameterType.PtzPanPosition,
-                            (maxPan / 2).ToString(CultureInfo.InvariantCulture)));
+                            ((minPan + maxPan) / 2).ToString(CultureInfo.InvariantCulture)));
                         testCommand.Params.Add(new ParamValuePairResponse(ParameterType.EntityZeroBasedNumberU32,
                             entity.NumberZeroBased.ToString(CultureInfo.InvariantCulture)));
 
@@ -63,7 +63,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
 
-                        Log($"    Testing middle pan: {maxPan / 2} ... {result}");
+                        Log($"    Testing middle pan: {(minPan + maxPan) / 2} ... {result}");
 
                         cancellationToken.ThrowIfCancellationRequested();
 

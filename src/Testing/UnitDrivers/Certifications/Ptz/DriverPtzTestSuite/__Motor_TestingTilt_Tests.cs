@@ -52,7 +52,7 @@ namespace DriversTests.Ptz
 
                         testCommand = new Command { CommandType = CommandType.PtzTilt };
                         testCommand.Params.Add(new ParamValuePairResponse(ParameterType.PtzTiltPos,
-                            (maxTilt / 2).ToString(CultureInfo.InvariantCulture)));
+                            ((minTilt + maxTilt) / 2).ToString(CultureInfo.InvariantCulture)));
                         testCommand.Params.Add(new ParamValuePairResponse(ParameterType.EntityZeroBasedNumberU32,
                             entity.NumberZeroBased.ToString(CultureInfo.InvariantCulture)));
 
@@ -62,7 +62,7 @@ namespace DriversTests.Ptz
                             results.Status = result;
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
-                        Log($"Testing middle tilt: {(maxTilt / 2)} ... {result}", 1);
+                        Log($"Testing middle tilt: {((minTilt + maxTilt) / 2)} ... {result}", 1);
 
                         cancellationToken.ThrowIfCancellationRequested();
 

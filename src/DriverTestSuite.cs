@@ -373,8 +373,7 @@ namespace DriversTests
             if (m_stateMachine.Driver == null)
             {
                 // This call is necessary to initialize the driver
-                var unitDriver = InitializationParameters.UnitDriver;
-                m_stateMachine.Initialize(unitDriver, UnitDriverCallbacks, m_engine, InitializationParameters.DriverName);
+                m_stateMachine.Initialize(InitializationParameters.UnitDriver, UnitDriverCallbacks, m_engine, InitializationParameters.DriverName);
             }
 
             UnitDriverCallbacks = m_stateMachine.DriverCallbacks as TestUnitDriverCallbacks;
@@ -702,8 +701,8 @@ namespace DriversTests
                 {
                     if (bool.TryParse(param.Value, out firmwareUploaded))
                     {
-                        var isFileUploaded = firmwareUploaded ? "Firmware file uploaded." : "Firmware file upload failed.";
-                        m_driverTraces[m_currentTest].Enqueue($"{(firmwareUploaded ? "SUCCESS" : "FAILURE")}: {isFileUploaded}");
+                        var fileUploadMessage = firmwareUploaded ? "Firmware file uploaded." : "Firmware file upload failed.";
+                        m_driverTraces[m_currentTest].Enqueue($"{(firmwareUploaded ? "SUCCESS" : "FAILURE")}: {fileUploadMessage}");
                     }
                     else
                     {

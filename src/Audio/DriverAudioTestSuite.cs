@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 namespace DriversTests.Audio
 {
     [TestSuiteDescription(Name = "Driver Audio Suite", Path = "Driver.Audio", Order = 5)]
-    [TestSuiteConfigurationAttribute(SupportedTests = new[] { 3, 1, 2, 4 }, UnsupportedTests = new int[] { })]
+    [TestSuiteConfigurationAttribute(SupportedTests = new[] { (int)TestOrder.ChangeInputBitRate, (int)TestOrder.ChangeInputDataFormat, (int)TestOrder.ChangeInputSamplingRate, (int)TestOrder.OutputGetStreamUri }, UnsupportedTests = new int[] { })]
     public abstract class DriverAudioTestSuite : DriverTestSuite
     {
         #region "Static descriptions"

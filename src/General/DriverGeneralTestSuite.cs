@@ -153,7 +153,7 @@ namespace DriversTests.General
 
             result.Status = ResultStatus.Aborted;
 
-            var commandsSupported = false;
+            var anyCommandFailed = false;
             var supportedcommands = new string[0];
             var videoCaps = m_stateMachine.VideoEncoderCapsList
                 .FirstOrDefault(t => t.Params?.Contains(ParameterType.Video_EncoderCommands) == true);
@@ -175,12 +175,12 @@ namespace DriversTests.General
                     else
                     {
                         LogFailure($"Encoder command {encoderCommand} was not sent successfully.");
-                        commandsSupported = true;
+                        anyCommandFailed = true;
                         PrintErrors(responseMsg);
                         responseMsg.ResetToOkStatus();
                     }
                 }
-                result.Status = commandsSupported ? ResultStatus.Error : ResultStatus.Pass;
+                result.Status = anyCommandFailed ? ResultStatus.Error : ResultStatus.Pass;
             }
 
             if (supportedcommands.Length == 0)

@@ -138,7 +138,7 @@ namespace DriversTests.Imaging
                         {
                             result.Status = testResultStatus;
                         }
-                        LogAppend(string.Format("{0} - Set {1} to minimum value: {2}", testResultStatus, friendlyParamName, 0), 1);
+                        LogAppend(string.Format("{0} - Set {1} to minimum value: {2}", testResultStatus, friendlyParamName, 0), TRACE_INDENT_LEVEL1);
 
                         setConfig = new SetConfigParams { EntityGuid = vidEncoderCaps.Guid };
                         setConfig.Params.Add(new ParamValuePair(parameter, 100));
@@ -148,7 +148,7 @@ namespace DriversTests.Imaging
                         {
                             result.Status = testResultStatus;
                         }
-                        LogAppend(string.Format("{0} - Set {1} to maximum value: {2}", testResultStatus, friendlyParamName, 100), 1);
+                        LogAppend(string.Format("{0} - Set {1} to maximum value: {2}", testResultStatus, friendlyParamName, 100), TRACE_INDENT_LEVEL1);
 
                         setConfig = new SetConfigParams { EntityGuid = vidEncoderCaps.Guid };
                         setConfig.Params.Add(new ParamValuePair(parameter, 50));
@@ -158,11 +158,11 @@ namespace DriversTests.Imaging
                         {
                             result.Status = testResultStatus;
                         }
-                        Log(string.Format("{0} - Set {1} to middle value: {2}", testResultStatus, friendlyParamName, 50), 1);
+                        Log(string.Format("{0} - Set {1} to middle value: {2}", testResultStatus, friendlyParamName, 50), TRACE_INDENT_LEVEL1);
                     }
                     else
                     {
-                        LogNotSupported(string.Format("Couldn't find parameter {0} or is set to false.", requiredParameter), 1);
+                        LogNotSupported(string.Format("Couldn't find parameter {0} or is set to false.", requiredParameter), TRACE_INDENT_LEVEL1);
                     }
                 }
             }

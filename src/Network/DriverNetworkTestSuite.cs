@@ -378,10 +378,10 @@ namespace DriversTests.Network
             bool subnetMaskChangeSupported,
             bool gatewayChangeSupported,
             bool prefixLengthSupported,
-            string currentAddress,
-            string currentSubnetMask,
-            string currentGateway,
-            string currentPrefixLength,
+            string originalIp,
+            string originalSubnetMask,
+            string originalGateway,
+            string originalPrefixLength,
             bool originalDhcp,
             TestResult result,
             CancellationToken cancellationToken,
@@ -391,22 +391,22 @@ namespace DriversTests.Network
 
             if (ipChangeSupported)
             {
-                setConfigParam.Params.Add(new ParamValuePair(ParameterType.Ipv4Address, currentAddress));
+                setConfigParam.Params.Add(new ParamValuePair(ParameterType.Ipv4Address, originalIp));
             }
 
             if (subnetMaskChangeSupported)
             {
-                setConfigParam.Params.Add(new ParamValuePair(ParameterType.SubnetMask, currentSubnetMask));
+                setConfigParam.Params.Add(new ParamValuePair(ParameterType.SubnetMask, originalSubnetMask));
             }
 
             if (gatewayChangeSupported)
             {
-                setConfigParam.Params.Add(new ParamValuePair(ParameterType.Network_Gateway, currentGateway));
+                setConfigParam.Params.Add(new ParamValuePair(ParameterType.Network_Gateway, originalGateway));
             }
 
             if (prefixLengthSupported)
             {
-                setConfigParam.Params.Add(new ParamValuePair(ParameterType.Network_PrefixLength, currentPrefixLength));
+                setConfigParam.Params.Add(new ParamValuePair(ParameterType.Network_PrefixLength, originalPrefixLength));
             }
 
             if (originalDhcp)
@@ -423,7 +423,7 @@ namespace DriversTests.Network
                 result.Status = resultStatus;
             }
 
-            Log($"Setting network settings back to IP = {currentAddress}, SubnetMask = {currentSubnetMask}, Gateway = {currentGateway}, PrefixLength = {currentPrefixLength} ... {resultStatus}");
+            Log($"Setting network settings back to IP = {originalIp}, SubnetMask = {originalSubnetMask}, Gateway = {originalGateway}, PrefixLength = {originalPrefixLength} ... {resultStatus}");
             m_engine.ProgressStepName = "ChangeNetworkSettings > RebootingUnit";
 
             // If unit must be rebooted, wait for it to restart using cancellation token because some units won't respond to discovery on the old ip
@@ -432,7 +432,7 @@ namespace DriversTests.Network
                 await RebootUnit();
             }
 
-            GetConnectParams().IPv4 = currentAddress;
+            GetConnectParams().IPv4 = originalIp;
             await WaitOnUnit(GetConnectParams().IPv4, WaitOnUnitNumberOfTries, WaitOnUnitTimeOut, cancellationToken);
             m_engine.ProgressPercentage = 100;
         }

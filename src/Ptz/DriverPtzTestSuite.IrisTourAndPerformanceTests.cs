@@ -100,7 +100,7 @@ namespace DriversTests.Ptz
                         testResult.Status = commandResult;
                     }
 
-                    Log(string.Format("Setting iris to manual ... {0}", commandResult), 1);
+                    Log(string.Format("Setting iris to manual ... {0}", commandResult), TRACE_INDENT_LEVEL1);
                     return testResult;
                 });
         }
@@ -140,7 +140,7 @@ namespace DriversTests.Ptz
                         testResult.Status = commandResult;
                     }
 
-                    Log("Setting iris to automatic ... " + commandResult, 1);
+                    Log("Setting iris to automatic ... " + commandResult, TRACE_INDENT_LEVEL1);
                     return testResult;
                 });
         }
@@ -187,14 +187,14 @@ namespace DriversTests.Ptz
 
                         Command command = new Command { CommandType = CommandType.StopPresetTourCommand };
 
-                        var commandExecuted = await DoPtzCommand(
+                        var commandResult = await DoPtzCommand(
                             ParameterType.PresetTourStopSupported,
                             ptzCaps,
                             command.CommandType,
                             command,
                             cancellationToken);
 
-                        Log(string.Format("Stopping running tour ... {0}", commandExecuted), 1);
+                        Log(string.Format("Stopping running tour ... {0}", commandResult), TRACE_INDENT_LEVEL1);
 
                         if (!IsTraceContainedInLastCommand("Info: OperatePresetTour Stop succeeded"))
                         {
@@ -320,7 +320,7 @@ namespace DriversTests.Ptz
 
                                 if (intermediateResult.Status == ResultStatus.Failed)
                                 {
-                                    LogFailure("PTZ performance test failed to process rapid consecutive commands.", 1);
+                                    LogFailure("PTZ performance test failed to process rapid consecutive commands.", TRACE_INDENT_LEVEL1);
                                     break;
                                 }
 
@@ -423,7 +423,7 @@ namespace DriversTests.Ptz
                 {
                     cancel.ThrowIfCancellationRequested();
                     testResult = await test(ptzCaps, cancel, testResult, presetId);
-                    Log($"Preset #{presetId} ... {testResult.Status}", 1);
+                    Log($"Preset #{presetId} ... {testResult.Status}", TRACE_INDENT_LEVEL1);
                 }
 
                 return testResult;

@@ -46,7 +46,7 @@ namespace DriversTests.Ptz
                             results.Status = result;
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
-                        Log($"Testing minimum pan: {minPan} ... {result}", 1);
+                        Log($"Testing minimum pan: {minPan} ... {result}", TRACE_INDENT_LEVEL1);
 
                         cancellationToken.ThrowIfCancellationRequested();
 
@@ -80,7 +80,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             results.Status = result;
                         }
-                        Log($"Testing maximum pan: {(maxPan)} ... {result}", 1);
+                        Log($"Testing maximum pan: {(maxPan)} ... {result}", TRACE_INDENT_LEVEL1);
 
                         if (results.Status == ResultStatus.Failure)
                         {

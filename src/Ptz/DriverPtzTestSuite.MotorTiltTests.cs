@@ -46,7 +46,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
 
-                        Log($"Testing minimum tilt: {minTilt} ... {result}", 1);
+                        Log($"Testing minimum tilt: {minTilt} ... {result}", TRACE_INDENT_LEVEL1);
 
                         cancellationToken.ThrowIfCancellationRequested();
 
@@ -62,7 +62,7 @@ namespace DriversTests.Ptz
                             results.Status = result;
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
-                        Log($"Testing middle tilt: {((minTilt + maxTilt) / 2)} ... {result}", 1);
+                        Log($"Testing middle tilt: {((minTilt + maxTilt) / 2)} ... {result}", TRACE_INDENT_LEVEL1);
 
                         cancellationToken.ThrowIfCancellationRequested();
 
@@ -79,7 +79,7 @@ namespace DriversTests.Ptz
                             results.Status = result;
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
-                        Log($"Testing maximum tilt: {(maxTilt)} ... {result}", 1);
+                        Log($"Testing maximum tilt: {(maxTilt)} ... {result}", TRACE_INDENT_LEVEL1);
 
                         if (results.Status == ResultStatus.Failure)
                         {

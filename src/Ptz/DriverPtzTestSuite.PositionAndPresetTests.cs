@@ -33,7 +33,7 @@ namespace DriversTests.Ptz
                 {
                     foreach (var ptzCaps in m_stateMachine.PtzCapsList)
                     {
-                        Log("" + TestingMotor + ptzCaps.Name);
+                        Log(TestingMotor + ptzCaps.Name);
                         cancellationToken.ThrowIfCancellationRequested();
 
                         //Go to min.
@@ -49,7 +49,7 @@ namespace DriversTests.Ptz
                             result.Status = commandResult;
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
-                        Log("Testing low zoom: " + 0.ToString() + " ... " + commandResult.ToString(), 1);
+                        Log("Testing low zoom: " + 0.ToString() + " ... " + commandResult.ToString(), TRACE_INDENT_LEVEL1);
 
                         //Go to middle.
                         cancellationToken.ThrowIfCancellationRequested();
@@ -66,7 +66,7 @@ namespace DriversTests.Ptz
                             result.Status = commandResult;
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                         }
-                        Log(string.Format("Testing middle zoom: {0} ... {1}", 50, commandResult), 1);
+                        Log(string.Format("Testing middle zoom: {0} ... {1}", 50, commandResult), TRACE_INDENT_LEVEL1);
 
                         //Go to max.
                         cancellationToken.ThrowIfCancellationRequested();
@@ -83,7 +83,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             result.Status = commandResult;
                         }
-                        Log("Testing high zoom: " + 100.ToString() + " ... " + commandResult.ToString(), 1);
+                        Log("Testing high zoom: " + 100.ToString() + " ... " + commandResult.ToString(), TRACE_INDENT_LEVEL1);
 
                         if (result.Status == ResultStatus.Failure)
                             break;
@@ -129,7 +129,7 @@ namespace DriversTests.Ptz
                 {
                     foreach (var ptzCaps in m_stateMachine.PtzCapsList)
                     {
-                        Log("" + TestingMotor + ptzCaps.Name);
+                        Log(TestingMotor + ptzCaps.Name);
                         cancellationToken.ThrowIfCancellationRequested();
 
                         //Go to min.
@@ -224,7 +224,7 @@ namespace DriversTests.Ptz
                 {
                     foreach (var ptzCaps in m_stateMachine.PtzCapsList)
                     {
-                        Log("" + TestingMotor + ptzCaps.Name);
+                        Log(TestingMotor + ptzCaps.Name);
                         cancellationToken.ThrowIfCancellationRequested();
 
                         //Go to min.
@@ -319,7 +319,7 @@ namespace DriversTests.Ptz
                 {
                     foreach (var ptzCaps in m_stateMachine.PtzCapsList)
                     {
-                        Log("" + TestingMotor + ptzCaps.Name);
+                        Log(TestingMotor + ptzCaps.Name);
                         cancellationToken.ThrowIfCancellationRequested();
 
                         //Go to min.
@@ -352,7 +352,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             result.Status = commandResult;
                         }
-                        Log("Testing middle zoom: " + 50.ToString() + " ... " + commandResult.ToString(), 1);
+                        Log("Testing middle zoom: " + 50.ToString() + " ... " + commandResult.ToString(), TRACE_INDENT_LEVEL1);
 
                         //Go to max.
                         cancellationToken.ThrowIfCancellationRequested();
@@ -369,7 +369,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             result.Status = commandResult;
                         }
-                        Log("Testing high zoom: " + 100.ToString() + " ... " + commandResult.ToString(), 1);
+                        Log("Testing high zoom: " + 100.ToString() + " ... " + commandResult.ToString(), TRACE_INDENT_LEVEL1);
 
                         if (result.Status == ResultStatus.Failure)
                             break;

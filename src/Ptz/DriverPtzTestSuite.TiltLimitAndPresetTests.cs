@@ -48,7 +48,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             testResult.Status = result;
                         }
-                        Log($"Testing minimum tilt: {minTilt} ... {result}", 1);
+                        Log($"Testing minimum tilt: {minTilt} ... {result}", TRACE_INDENT_LEVEL1);
 
                         // Sanity check to send the device to the middle tilt
                         cancellationToken.ThrowIfCancellationRequested();
@@ -62,7 +62,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             testResult.Status = result;
                         }
-                        Log($"Testing middle tilt: {(minTilt + maxTilt) / 2} ... {result}", 1);
+                        Log($"Testing middle tilt: {(minTilt + maxTilt) / 2} ... {result}", TRACE_INDENT_LEVEL1);
 
                         // Sanity check to send the device to the maximum tilt
                         cancellationToken.ThrowIfCancellationRequested();
@@ -76,7 +76,7 @@ namespace DriversTests.Ptz
                             cancellationToken.WaitHandle.WaitOne(m_operationWaitTime);
                             testResult.Status = result;
                         }
-                        Log($"Testing maximum tilt: {maxTilt} ... {result}", 1);
+                        Log($"Testing maximum tilt: {maxTilt} ... {result}", TRACE_INDENT_LEVEL1);
                         if (testResult.Status == ResultStatus.Failure)
                         {
                             break;  // Exit from the loop of all available Ptz motors if there was a failure on the current one
@@ -126,7 +126,7 @@ namespace DriversTests.Ptz
                     foreach (EntityCaps ptzCap in m_stateMachine.PtzCapsList)
                     {
                         // If the device supports presets continue with the test
-                        Log(TestingMotor + ptzCap.Name, 1);
+                        Log(TestingMotor + ptzCap.Name, TRACE_INDENT_LEVEL1);
                         if (!ptzCap.Params.TryGetValue(ParameterType.PtzBasePreset, out int basePreset) || !ptzCap.Params.TryGetValue(ParameterType.PtzMaxPreset, out int maxPreset))
                         {
                             LogNotSupported("Base preset or max preset were not found in the PtzCaps", 0);
@@ -152,7 +152,7 @@ namespace DriversTests.Ptz
                             
                             // Update the test progress
                             string stepName = $"Going to preset #{presetIndex}";
-                            Log($"{stepName} ... {testResult.Status}", 1);
+                            Log($"{stepName} ... {testResult.Status}", TRACE_INDENT_LEVEL1);
                             m_engine.ProgressStepName = stepName;
                             m_engine.ProgressPercentage = presetIndex * 100 / maxPreset;
 

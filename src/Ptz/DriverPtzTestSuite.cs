@@ -179,7 +179,7 @@ The test validate that no error is received.";
             SatisfiedConstraints = new[] { TestCoverageGenerator.TestConstraintId.PtzCapsTestCoverage },
             RequiredUnitState = UnitStates.PowerOnWithOnline,
             Order = 1,
-            RequiredCaps = "PTZ/Zoom",
+            RequiredCaps = PtzCaps.Zoom,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> ZoomInTest(CancellationToken cancellationToken)
         {
@@ -202,7 +202,7 @@ The test validate that no error is received.";
         [TestDescription(Name = "ZoomOut",
             Description = TestDescription_DriverPtzZoomOut,
             RequirementLevel = TestRequirementLevel.Mandatory, RequiredUnitState = UnitStates.PowerOnWithOnline, Order = 2,
-            RequiredCaps = "PTZ/Zoom",
+            RequiredCaps = PtzCaps.Zoom,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> ZoomOutTest(CancellationToken cancellationToken)
         {
@@ -225,7 +225,7 @@ The test validate that no error is received.";
         [TestDescription(Name = "PanRight",
             Description = TestDescription_DriverPtzPanRight,
             RequirementLevel = TestRequirementLevel.Mandatory, RequiredUnitState = UnitStates.PowerOnWithOnline, Order = 3,
-            RequiredCaps = "PTZ/PanTilt",
+            RequiredCaps = PtzCaps.PanTilt,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> PanRightTest(CancellationToken cancellationToken)
         {
@@ -251,7 +251,7 @@ The test validate that no error is received.";
         [TestDescription(Name = "PanLeft",
             Description = TestDescription_DriverPtzPanLeft,
             RequirementLevel = TestRequirementLevel.Mandatory, RequiredUnitState = UnitStates.PowerOnWithOnline, Order = 4,
-            RequiredCaps = "PTZ/PanTilt",
+            RequiredCaps = PtzCaps.PanTilt,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> PanLeftTest(CancellationToken cancellationToken)
         {
@@ -279,7 +279,7 @@ The test validate that no error is received.";
             Description = TestDescription_DriverPtzTiltUp,
             RequirementLevel = TestRequirementLevel.Mandatory,
             RequiredUnitState = UnitStates.PowerOnWithOnline, Order = 5,
-            RequiredCaps = "PTZ/PanTilt",
+            RequiredCaps = PtzCaps.PanTilt,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> TiltUpTest(CancellationToken cancellationToken)
         {
@@ -305,7 +305,7 @@ The test validate that no error is received.";
         [TestDescription(Name = "TiltDown",
             Description = TestDescription_DriverPtzTiltDown,
             RequirementLevel = TestRequirementLevel.Mandatory, RequiredUnitState = UnitStates.PowerOnWithOnline, Order = 6,
-            RequiredCaps = "PTZ/PanTilt",
+            RequiredCaps = PtzCaps.PanTilt,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> TiltDownTest(CancellationToken cancellationToken)
         {
@@ -333,7 +333,7 @@ The test validate that no error is received.";
             Description = TestDescription_DriverPtzPanTilt,
             RequirementLevel = TestRequirementLevel.Mandatory, RequiredUnitState = UnitStates.PowerOnWithOnline, EDCPTestCaseId = 2,
             SatisfiedConstraints = new[] { TestCoverageGenerator.TestConstraintId.PtzCapsTestCoverage }, Order = 7,
-            RequiredCaps = "PTZ/PanTilt",
+            RequiredCaps = PtzCaps.PanTilt,
             ExtensionOrDriverBased = true)]
         public async Task<AbsTestResult> PanTiltTest(CancellationToken cancellationToken)
         {

@@ -187,7 +187,7 @@ namespace  DriversTests.Rendering
                 {
                     rtspClient = new GenericPlusRtspClientMgr();
                     var sourceUri = new MediaUri { Uri = streamUri };
-                    var sourcePort = port;
+                    var receivingPort = port;
 
                     string contentBase;
                     RtspClientHelpers.GetRtspPortAndContentBaseFromUri(sourceUri, out port, out contentBase, transportType == ConnectionType.TcpTransmitter);
@@ -223,9 +223,7 @@ namespace  DriversTests.Rendering
                             return false;
                         }
 
-                        var header = packet.Header;
-                        var rtpData = packet.Data;
-                        graphManager.PostRtpData(header, rtpData);
+                        graphManager.PostRtpData(packet.Header, packet.Data);
 
                         return true; //disregard
                     };
@@ -238,16 +236,16 @@ namespace  DriversTests.Rendering
 
                     rtspClient.RegisterStream(streamGuid, connection.TxAddr.ToString(), connection.TxPort, sdpCompressionType, contentBase, callbacks, RtspStreamMode.Strict);
 
-                    var receivingConnection = RtspClientHelpers.MakeReceivingConnection(sourcePort, multicastAddress, transportType, compressionType);
+                    var receivingConnection = RtspClientHelpers.MakeReceivingConnection(receivingPort, multicastAddress, transportType, compressionType);
                     switch (transportType)
                     {
                         case ConnectionType.UDPTransmitter:
                         case ConnectionType.TcpTransmitter:
                         case ConnectionType.HttpTransmitter:
-                            graphManager.Setup(GetRtspTransport(receivingConnection.ConnectionType), (int)receivingConnection.RxPort, new Uri(streamUri), IPAddress.Any,IPAddress.Parse(m_engine.GetUnitConfig().IPAddress));
+                            graphManager.Setup(GetRtspTransport(receivingConnection.ConnectionType), receivingConnection.RxPort, new Uri(streamUri), IPAddress.Any,IPAddress.Parse(m_engine.GetUnitConfig().IPAddress));
                             break;
                         case ConnectionType.RtpSender:
-                            graphManager.Setup(GetRtspTransport(receivingConnection.ConnectionType), (int)receivingConnection.RxPort, new Uri(streamUri), IPAddress.Parse(multicastAddress), IPAddress.Parse(m_engine.GetUnitConfig().IPAddress));
+                            graphManager.Setup(GetRtspTransport(receivingConnection.ConnectionType), receivingConnection.RxPort, new Uri(streamUri), IPAddress.Parse(multicastAddress), IPAddress.Parse(m_engine.GetUnitConfig().IPAddress));
                             break;
                     }
 
@@ -263,12 +261,12 @@ namespace  DriversTests.Rendering
 
                     rtspClient.StartStream(streamGuid, receivingConnection, String.Empty, String.Empty);
 
-                    if (!sdpReceived.Wait(12000, cancellationToken))
+                    if (!sdpReceived.Wait(RtspClientHelpers.SdpReceptionTimeout, cancellationToken))
                     {
                         throw new TestCaseException(ResultStatus.ERROR, "No SDP received", (int)ErrorCode.RegisterCamera_IntoGraph_Failed);
                     }
 
-                    if (!playResponseReceived.Wait(12000, cancellationToken))
+                    if (!playResponseReceived.Wait(RtspClientHelpers.SdpReceptionTimeout, cancellationToken))
                     {
                         throw new TestCaseException(ResultStatus.ERROR, "Did not receive a response to play command", (int)ErrorCode.RegisterCamera_IntoGraph_Failed);
                     }

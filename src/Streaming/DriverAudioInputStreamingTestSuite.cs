@@ -122,19 +122,19 @@ namespace DriversTests.Streaming
 
             if (m_multicast_ttl > 0)
             {
-                foreach (var capsList in DriverTestSuite.m_stateMachine.AudioInputCapsList)
+                foreach (var audioInputCaps in DriverTestSuite.m_stateMachine.AudioInputCapsList)
                 {
                     var ttl = 0;
-                    if (capsList.InternalParams.TryGetValue(ParameterType.Driver_MulticastTimeToLive, out ttl))
+                    if (audioInputCaps.InternalParams.TryGetValue(ParameterType.Driver_MulticastTimeToLive, out ttl))
                     {
                         if (ttl < m_multicast_ttl)
                         {
-                            capsList.InternalParams.UpdateOrAdd(ParameterType.Driver_MulticastTimeToLive, m_multicast_ttl);
+                            audioInputCaps.InternalParams.UpdateOrAdd(ParameterType.Driver_MulticastTimeToLive, m_multicast_ttl);
                         }
                     }
                     else
                     {
-                        capsList.InternalParams.Add(new ParamValuePair(ParameterType.Driver_MulticastTimeToLive, m_multicast_ttl));
+                        audioInputCaps.InternalParams.Add(new ParamValuePair(ParameterType.Driver_MulticastTimeToLive, m_multicast_ttl));
                     }
                 }
             }
@@ -193,7 +193,7 @@ namespace DriversTests.Streaming
                     int indexAudioFormat = 0;
                     foreach (var dataFormat in dataFormatArray)
                     {
-                        this.LogAppend("Testing format: " + dataFormat, 1);
+                        this.LogAppend("Testing format: " + dataFormat, TRACE_INDENT_LEVEL1);
                         cancellationToken.ThrowIfCancellationRequested();
                         var multicastAddress = m_multicastAddressProvider.GetNext(false);
                         var port = m_portProvider.GetPort();
@@ -211,7 +211,7 @@ namespace DriversTests.Streaming
                         if (status != Utils.ResultStatus.Pass)
                         {
                             result.AddIntermediateResult(new TestResult() { Status = Utils.ResultStatus.Fail });
-                            this.LogFailure(string.Format("Failed to set audio settings for audio input {0}", indexAudioInput), 1);
+                            this.LogFailure(string.Format("Failed to set audio settings for audio input {0}", indexAudioInput), TRACE_INDENT_LEVEL1);
                             this.LogFailure(string.Format("Data format: {0} IP: {1} Port: {2})", dataFormat, multicastAddress, port), 2);
                         }
                         else
@@ -220,13 +220,13 @@ namespace DriversTests.Streaming
                             m_engine.ProgressStepName = String.Format("{0} > Streaming test data format {1} ({2} of {3})", inputString, dataFormat, indexAudioFormat + 1, dataFormatArray.Length);
                             ++indexAudioFormat;
                             var mediaFormat = StreamingHelpers.CodecToMediaFormat(dataFormat);
-                            var networkInt = StreamingHelpers.ConnectionTypeToString(connectionType);
+                            var connectionTypeString = StreamingHelpers.ConnectionTypeToString(connectionType);
                             this.m_currentDataFormat = dataFormat;
-                            var uri = await this.GetStreamUri(audioInput, networkInt, port, multicastAddress, responseMsg, cancellationToken);
+                            var uri = await this.GetStreamUri(audioInput, connectionTypeString, port, multicastAddress, responseMsg, cancellationToken);
                             if (!(responseMsg.IsOk() && IsTraceOk()))
                             {
                                 result.AddIntermediateResult(new TestResult() { Status = Utils.ResultStatus.Fail });
-                                this.LogFailure("Could not successfully retrieve stream uri.", 1);
+                                this.LogFailure("Could not successfully retrieve stream uri.", TRACE_INDENT_LEVEL1);
                             }
                             else if (!string.IsNullOrEmpty(uri))
                             {
@@ -282,7 +282,7 @@ namespace DriversTests.Streaming
                 RtspClientInterop.GenericPlusRtspClientMgr rtspClientMgr = null;
                 bool receivedError = false;
                 bool receivedRtpPacket = false;
-                Task<SocketListenerResult> task = null;
+                Task<SocketListenerResult> listenForUdpPacketsTask = null;
                 try
                 {
                     rtspClientMgr = new RtspClientInterop.GenericPlusRtspClientMgr();
@@ -298,7 +298,7 @@ namespace DriversTests.Streaming
 
                     callbacks.ReceiveSdpData = (string sdp) =>
                     {
-                        this.LogAppend("ReceivedSdpData", 1);
+                        this.LogAppend("ReceivedSdpData", TRACE_INDENT_LEVEL1);
                         this.Log(sdp, 2);
                         sdpReceived.Set();
                         return true;
@@ -306,12 +306,12 @@ namespace DriversTests.Streaming
 
                     callbacks.ReceiveRtcpByeMsg = delegate
                     {
-                        this.Log("Received Rtcp Bye", 1);
+                        this.Log("Received Rtcp Bye", TRACE_INDENT_LEVEL1);
                     };
 
                     callbacks.ReceiveRtcpSenderReportMsg = (uint ssrc, DateTime time, uint timeStamp) =>
                     {
-                        this.LogAppend("Received RtcpSender Report", 1);
+                        this.LogAppend("Received RtcpSender Report", TRACE_INDENT_LEVEL1);
                         this.Log(string.Format(
                                      "ssrc: {0} Time: {1} Timestamp: {2}",
                                      ssrc,
@@ -329,7 +329,7 @@ namespace DriversTests.Streaming
                     callbacks.ReceiveRtspPlayResponseMsg = (RTSPClientWrapper.RtspClientInterop.RtspTimeRange timeRange,
                         RTSPClientWrapper.RtspClientInterop.RtspRtpInfo rtpInfo) =>
                     {
-                        this.LogAppend("Received Rtsp Play Response", 1);
+                        this.LogAppend("Received Rtsp Play Response", TRACE_INDENT_LEVEL1);
                         this.LogAppend(string.Format(
                                      "Timestamp: {0}",
                                      rtpInfo.Timestamp),
@@ -345,7 +345,7 @@ namespace DriversTests.Streaming
                         if (errorCode != 0)
                         {
                             receivedError = true;
-                            this.Log(string.Format("Received error code: {0}", errorCode), 1);
+                            this.Log(string.Format("Received error code: {0}", errorCode), TRACE_INDENT_LEVEL1);
                         }
                         return true;
                     };
@@ -353,13 +353,13 @@ namespace DriversTests.Streaming
                     callbacks.RtspErrorChannelStr = (string errorMessage) =>
                     {
                         receivedError = true;
-                        this.Log("Received error message: " + errorMessage, 1);
+                        this.Log("Received error message: " + errorMessage, TRACE_INDENT_LEVEL1);
                         return true;
                     };
 
                     callbacks.RtspPlaybackStreamStarted = () =>
                     {
-                        this.Log("Received playback stream started", 1);
+                        this.Log("Received playback stream started", TRACE_INDENT_LEVEL1);
                     };
 
                     rtspClientMgr.RegisterStream(streamGuid, networkConnection.TxAddr.ToString(), networkConnection.TxPort, sdpCompressionType,
@@ -372,10 +372,10 @@ namespace DriversTests.Streaming
                     switch (transportType)
                     {
                         case ConnectionType.RTPOverUDP:
-                            task = Task<SocketListenerResult>.Factory.StartNew(() => SocketListener.StartUDPListener(receivingConnection.RxPort, streamingDetails, string.Empty, false, 13000), cancellationToken);
+                            listenForUdpPacketsTask = Task<SocketListenerResult>.Factory.StartNew(() => SocketListener.StartUDPListener(receivingConnection.RxPort, streamingDetails, string.Empty, false, RtspClientHelpers.RtpReceptionTime), cancellationToken);
                             break;
                         case ConnectionType.RTPOverUDP_Multicast:
-                            task = Task<SocketListenerResult>.Factory.StartNew(() => SocketListener.StartUDPListener(receivingConnection.RxPort, streamingDetails, multicastAddress, true, 13000), cancellationToken);
+                            listenForUdpPacketsTask = Task<SocketListenerResult>.Factory.StartNew(() => SocketListener.StartUDPListener(receivingConnection.RxPort, streamingDetails, multicastAddress, true, RtspClientHelpers.RtpReceptionTime), cancellationToken);
                             break;
                     }
 
@@ -387,22 +387,22 @@ namespace DriversTests.Streaming
 
                     rtspClientMgr.StartStream(streamGuid, receivingConnection, string.Empty,string.Empty);
 
-                    if (!sdpReceived.Wait(12000, cancellationToken))
+                    if (!sdpReceived.Wait(RtspClientHelpers.SdpReceptionTimeout, cancellationToken))
                     {
                         throw new TestCaseException(Utils.ResultStatus.Fail, "No SDP received", 0);
                     }
 
-                    if (!playResponseReceived.Wait(12000, cancellationToken))
+                    if (!playResponseReceived.Wait(RtspClientHelpers.SdpReceptionTimeout, cancellationToken))
                     {
                         throw new TestCaseException(Utils.ResultStatus.Fail, "Did not receive a response to play command", 0);
                     }
 
-                    if (task != null)
+                    if (listenForUdpPacketsTask != null)
                     {
-                        task.Wait(13000, cancellationToken);
-                        if (task.IsCompleted)
+                        listenForUdpPacketsTask.Wait(RtspClientHelpers.RtpReceptionTime, cancellationToken);
+                        if (listenForUdpPacketsTask.IsCompleted)
                         {
-                            rtspTestResults.Status = SocketListener.GetResultStatusFromSocketListenerResult(task.Result, streamingDetails);
+                            rtspTestResults.Status = SocketListener.GetResultStatusFromSocketListenerResult(listenForUdpPacketsTask.Result, streamingDetails);
                             if (streamingDetails.Length > 0)
                             {
                                 Log(streamingDetails.ToString(), 2);
@@ -416,7 +416,7 @@ namespace DriversTests.Streaming
                         }
                         else
                         {
-                            throw new TestCaseException(Utils.ResultStatus.Fail, "The RTP Packet Listener encountered an exception. " + (task.Exception?.Message ?? string.Empty), 0);
+                            throw new TestCaseException(Utils.ResultStatus.Fail, "The RTP Packet Listener encountered an exception. " + (listenForUdpPacketsTask.Exception?.Message ?? string.Empty), 0);
                         }
                     }
                     else
@@ -424,7 +424,7 @@ namespace DriversTests.Streaming
 
                         if(onvifStreamSetup.Transport.Protocol != TransportProtocol.UDP)
                         {
-                            rtpDataReceived.Wait(13000, cancellationToken);
+                            rtpDataReceived.Wait(RtspClientHelpers.RtpReceptionTime, cancellationToken);
                             if (rtpDataReceived.IsSet)
                             {
                                 receivedRtpPacket = true;
@@ -432,7 +432,7 @@ namespace DriversTests.Streaming
                         }
                         else
                         {
-                            cancellationToken.WaitHandle.WaitOne(13000);
+                            cancellationToken.WaitHandle.WaitOne(RtspClientHelpers.RtpReceptionTime);
                             receivedRtpPacket = true;
                         }
                         this.Log(receivedRtpPacket ? "SUCCESS: Data received" : "FAILURE: No data received", 2);

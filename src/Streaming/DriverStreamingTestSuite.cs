@@ -128,7 +128,7 @@ namespace DriversTests.Streaming
                         if (connectionTypes == null || !StreamingHelpers.IsConnectionTypeSupported(connectionTypes.Value, connectionType))
                         {
                             result.AddIntermediateResult(new TestResult() { Status = ResultStatus.NotSupported });
-                            LogNotSupported(string.Format("{0} is not supported for stream '{1}'.", connectionType, stream.Name), 1);
+                            LogNotSupported(string.Format("{0} is not supported for stream '{1}'.", connectionType, stream.Name), TRACE_INDENT_LEVEL1);
                             continue;
                         }
 
@@ -146,7 +146,7 @@ namespace DriversTests.Streaming
                         if (await DoSetConfig(setConfigCommand, cancellationToken) != ResultStatus.Pass)
                         {
                             result.AddIntermediateResult(new TestResult() { Status = ResultStatus.Fail });
-                            LogFailure(string.Format("Failed to set multicast address {0} and port {1} of stream {2}", multicastAddress, port, stream.Name), 1);
+                            LogFailure(string.Format("Failed to set multicast address {0} and port {1} of stream {2}", multicastAddress, port, stream.Name), TRACE_INDENT_LEVEL1);
                             continue;
                         }
 
@@ -156,7 +156,7 @@ namespace DriversTests.Streaming
                         if (!(responseMsg.IsOk() && IsTraceOk()) || string.IsNullOrEmpty(uri))
                         {
                             result.AddIntermediateResult(new TestResult() { Status = ResultStatus.Fail });
-                            LogFailure("Could not successfully retrieve stream uri.", 1);
+                            LogFailure("Could not successfully retrieve stream uri.", TRACE_INDENT_LEVEL1);
                             continue;
                         }
 
@@ -172,7 +172,7 @@ namespace DriversTests.Streaming
 
                         var mediaFormat = StreamingHelpers.CodecToMediaFormat(stream.Params[ParameterType.CODEC]?.Value ?? string.Empty);
                         var streamResult = await DoRtspTest(connectionType, mediaFormat, uri, stream.Guid, streamSetup, desc, port, multicastAddress, cancellationToken);
-                        Log(desc.ToString(), 1);
+                        Log(desc.ToString(), TRACE_INDENT_LEVEL1);
                         result.AddIntermediateResult(streamResult);
                     }
                 }

@@ -98,7 +98,7 @@ namespace DriversTests.Video
                                 m_engine.ProgressPercentage = (indexEncoder - 1) * 100 / m_stateMachine.VideoEncoderCapsList.Count + ((indexStream - 1) * 100 / streams.Count) / m_stateMachine.VideoEncoderCapsList.Count;
                             }
 
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
 
                             string[] resolutions = stream.Params[ParameterType.VideoInput_Stream_AvailResolutions].Value.Split(',');
 
@@ -134,7 +134,7 @@ namespace DriversTests.Video
                             }
                             else
                             {
-                                LogWarning(string.Format("Could not test because the capabilities only reported {0} resolutions.", resolutions.Length), 1);
+                                LogWarning(string.Format("Could not test because the capabilities only reported {0} resolutions.", resolutions.Length), TRACE_INDENT_LEVEL1);
                             }
                         }
 
@@ -191,7 +191,7 @@ namespace DriversTests.Video
                         foreach (EntityCaps stream in streams)
                         {
                             indexStream++;
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
 
                             if (!stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MinBitRate, out int minBitrate) || !stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MaxBitRate, out int maxBitrate))
                             {
@@ -299,7 +299,7 @@ namespace DriversTests.Video
                                 m_engine.ProgressPercentage = (indexEncoder - 1) * 100 / m_stateMachine.VideoEncoderCapsList.Count + ((indexStream - 1) * 100 / streams.Count) / m_stateMachine.VideoEncoderCapsList.Count;
                             }
 
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
 
                             string[] frameRateList = stream.Params[ParameterType.VideoInput_Stream_AvailFrameRate].Value.Split(',');
 
@@ -404,11 +404,11 @@ namespace DriversTests.Video
                                 m_engine.ProgressPercentage = (indexEncoder - 1) * 100 / m_stateMachine.VideoEncoderCapsList.Count + ((indexStream - 1) * 100 / streams.Count) / m_stateMachine.VideoEncoderCapsList.Count;
                             }
 
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
 
                             if (!stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MinBitRate, out int minBitrate) || !stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MaxBitRate, out int maxBitrate))
                             {
-                                LogNotSupported("Min bitrate or max bitrate were not found in the StreamCaps", 1);
+                                LogNotSupported("Min bitrate or max bitrate were not found in the StreamCaps", TRACE_INDENT_LEVEL1);
                                 result.Status = result.Status == ResultStatus.NotSupported ? ResultStatus.Success : result.Status;
                                 continue;
                             }
@@ -497,7 +497,7 @@ namespace DriversTests.Video
 
                         foreach (EntityCaps stream in streams)
                         {
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
 
                             if (IsCommandSupported(stream, ParameterType.VideoInput_Stream_GopSizeSupported))
                             {
@@ -598,7 +598,7 @@ namespace DriversTests.Video
 
                         foreach (EntityCaps stream in streams)
                         {
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
 
                             if (IsCommandSupported(stream, ParameterType.VideoInput_Stream_GopSizeSupported))
                             {
@@ -701,7 +701,7 @@ namespace DriversTests.Video
                         foreach (EntityCaps stream in streams)
                         {
                             SetConfigParams setConfigParams = new SetConfigParams { EntityGuid = stream.Guid };
-                            LogAppend($"Testing stream {stream.Name}", 1);
+                            LogAppend($"Testing stream {stream.Name}", TRACE_INDENT_LEVEL1);
                             cancellationToken.ThrowIfCancellationRequested();
 
                             if (!stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MinBitRate, out int minBitrate) || !stream.Params.TryGetValue(ParameterType.VideoInput_Stream_MaxBitRate, out int maxBitrate))
@@ -712,15 +712,15 @@ namespace DriversTests.Video
                             }
 
                             Random randomValues = new Random();
-                            int stream_minBitrate = randomValues.Next(minBitrate, maxBitrate + 1);
+                            int randomBitrate = randomValues.Next(minBitrate, maxBitrate + 1);
 
-                            setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_BitRate, stream_minBitrate.ToString(CultureInfo.InvariantCulture)));
+                            setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_BitRate, randomBitrate.ToString(CultureInfo.InvariantCulture)));
                             StringBuilder TestCaseStringBuilder = new StringBuilder();
-                            TestCaseStringBuilder.AppendLine($"Bit rate: {stream_minBitrate}");
+                            TestCaseStringBuilder.AppendLine($"Bit rate: {randomBitrate}");
                             string[] availFramesPerSecond = stream.Params[ParameterType.VideoInput_Stream_AvailFrameRate].Value.Split(',');
-                            int frameRate = randomValues.Next(0, availFramesPerSecond.Length);
-                            setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_Framerate, availFramesPerSecond[frameRate]));
-                            TestCaseStringBuilder.AppendLine($"Frame rate: {availFramesPerSecond[frameRate]}");
+                            int frameRateIndex = randomValues.Next(0, availFramesPerSecond.Length);
+                            setConfigParams.Params.Add(new ParamValuePairResponse(ParameterType.VideoInput_Stream_Framerate, availFramesPerSecond[frameRateIndex]));
+                            TestCaseStringBuilder.AppendLine($"Frame rate: {availFramesPerSecond[frameRateIndex]}");
 
                             if (IsCommandSupported(stream, ParameterType.VideoInput_Stream_GopSizeSupported))
                             {

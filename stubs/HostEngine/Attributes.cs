@@ -13,7 +13,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
     }
 
     /// <summary>
-    /// State the unit must be in before a test. Names of one state share a value (DESIGN.md); every state a test
+    /// State the unit must be in before a test. Names of one state share a value; every state a test
     /// names that needs the capabilities is CapabilitiesRetrieved.
     /// </summary>
     public enum UnitStates

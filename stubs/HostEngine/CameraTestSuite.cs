@@ -157,7 +157,7 @@ namespace Genetec.UnitCertificationTool.CertificationTestEngine
             }
 
             WriteLog("Driver traces:", 0);
-            WriteLog(trace.TrimEnd('\r', '\n'), 1);
+            WriteLog(trace.TrimEnd('\r', '\n'), TRACE_INDENT_LEVEL1);
         }
 
         protected void OnTestEvent(object sender, TestEventInfo info)

@@ -6,7 +6,7 @@ using Genetec.UnitCertificationTool.Utils;
 namespace Genetec.UnitCertificationTool.Utils
 {
     /// <summary>
-    /// Outcome of a test. Several names stand for one value (DESIGN.md): the start markers read as passed.
+    /// Outcome of a test. Several names stand for one value: the start markers read as passed.
     /// </summary>
     public enum ResultStatus
     {

@@ -3,7 +3,7 @@ using System.Net;
 
 namespace ExtensionInterop
 {
-    // Names that denote one transport share one number (DESIGN.md "Enum members that name the same value").
+    // Names that denote one transport share one number.
     public enum ConnectionType
     {
         UNICAST_UDP = 0,

@@ -109,10 +109,10 @@ namespace SimulatedUnit
                     .Select(scope => "onvif://www.onvif.org/" + scope));
             }
 
-            var wanted = probe.GetElementsByTagName("Types", probe.NamespaceURI).OfType<XmlElement>().FirstOrDefault()?.InnerText ?? string.Empty;
+            var wantedTypes = probe.GetElementsByTagName("Types", probe.NamespaceURI).OfType<XmlElement>().FirstOrDefault()?.InnerText ?? string.Empty;
             var wantedScopes = probe.GetElementsByTagName("Scopes", probe.NamespaceURI).OfType<XmlElement>().FirstOrDefault()?.InnerText ?? string.Empty;
             var separators = new[] { ' ', '\t', '\r', '\n' };
-            var types = wanted.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+            var types = wantedTypes.Split(separators, StringSplitOptions.RemoveEmptyEntries);
             if (types.Any(type => !type.EndsWith("NetworkVideoTransmitter", StringComparison.Ordinal) && !type.EndsWith("Device", StringComparison.Ordinal))
                 || wantedScopes.Split(separators, StringSplitOptions.RemoveEmptyEntries).Any(scope => !scopes.Split(' ').Any(mine => mine.StartsWith(scope, StringComparison.Ordinal))))
             {
